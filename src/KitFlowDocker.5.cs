@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace KitFlow
+{
+    public partial class KitFlowDocker : UserControl
+    {
+    }
+}
