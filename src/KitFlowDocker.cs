@@ -547,7 +547,7 @@ namespace KitFlow
                 {
                     // Offline subscription token
                     var info = KitFlowLicense.VerifyToken(key);
-                    ok = info.Status == KitFlowLicense.TokenStatus.Active && KitFlowLicense.SaveToken(key);
+                    ok = info.Status == KitFlowLicense.TokenStatus.Valid && KitFlowLicense.SaveToken(key);
                     code = ok ? "subscription_saved" : TokenStatusCode(info.Status);
                     detail = ok ? string.Format("Subscription active until {0:yyyy-MM-dd} ({1})", info.ExpUtc, info.Plan) : "";
                 }

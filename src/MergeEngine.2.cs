@@ -130,7 +130,7 @@ namespace KitFlow
                             {
                                 try
                                 {
-                                    Corel.Interop.VGCore.Shape original = s;
+                                    Corel.Interop.VGCore.Shape original = (Corel.Interop.VGCore.Shape)s;
                                     foreach (var piece in NestPiecesOf(original, nestingUngroup))
                                     {
                                         if (!NestingEngine.TryNestKey(piece, out _, out _, out string sizeKey, out _, out _)) continue;
