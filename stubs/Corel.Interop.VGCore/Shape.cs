@@ -125,6 +125,9 @@ namespace Corel.Interop.VGCore
                 Name = Name, Visible = Visible, Page = Page, ParentGroup = parent, Geometry = Geometry?.Clone(),
                 Text = Text?.Clone(), TextLeft = TextLeft, TextBottom = TextBottom, TextScaleX = TextScaleX, TextScaleY = TextScaleY
             };
+            c.Fill.CopyFrom(Fill);
+            c.Outline.Width = Outline.Width;
+            c.Outline.Color.CopyFrom(Outline.Color);
             foreach (var child in Children) c.Children.Add(child.Clone(c));
             return c;
         }
@@ -294,6 +297,7 @@ namespace Corel.Interop.VGCore
         public bool NoFill { get; private set; }
         public Color Color { get; } = new Color();
         public void ApplyNoFill() { NoFill = true; }
+        internal void CopyFrom(Fill other) { NoFill = other.NoFill; Color.CopyFrom(other.Color); }
     }
 
     public class Outline
@@ -308,5 +312,6 @@ namespace Corel.Interop.VGCore
         public int G { get; private set; }
         public int B { get; private set; }
         public void RGBAssign(int r, int g, int b) { R = r; G = g; B = b; }
+        internal void CopyFrom(Color other) => RGBAssign(other.R, other.G, other.B);
     }
 }

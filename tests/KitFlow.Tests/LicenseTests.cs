@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -80,11 +81,11 @@ namespace KitFlow.Tests
         }
 
         [Fact]
-        public void OnlineKeyRefusedByTheServerStoresNothing()
+        public async Task OnlineKeyRefusedByTheServerStoresNothing()
         {
             using (var server = StartServer())
             {
-                var r = LicenseClient.ActivateAsync(OnlineKey).Result;
+                var r = await LicenseClient.ActivateAsync(OnlineKey);
 
                 Assert.False(r.Ok);
                 Assert.Equal(LicenseClient.Outcome.Failed, r.Outcome);
@@ -97,14 +98,14 @@ namespace KitFlow.Tests
         }
 
         [Fact]
-        public void UnreachableServerOrEmptyKeyFailsWithItsCode()
+        public async Task UnreachableServerOrEmptyKeyFailsWithItsCode()
         {
             LicenseClient.BaseUrlOverride = "http://127.0.0.1:" + FreePort();
-            var offline = LicenseClient.ActivateAsync(OnlineKey).Result;
+            var offline = await LicenseClient.ActivateAsync(OnlineKey);
             Assert.Equal(LicenseClient.Outcome.Offline, offline.Outcome);
             Assert.Equal("network_error", offline.Code);
 
-            var empty = LicenseClient.ActivateAsync("  ").Result;
+            var empty = await LicenseClient.ActivateAsync("  ");
             Assert.Equal(LicenseClient.Outcome.Failed, empty.Outcome);
             Assert.Equal("empty_key", empty.Code);
         }
@@ -133,12 +134,12 @@ namespace KitFlow.Tests
         }
 
         [Fact]
-        public void DeactivationRefusedByTheServerKeepsTheKey()
+        public async Task DeactivationRefusedByTheServerKeepsTheKey()
         {
             Assert.True(KitFlowLicense.SaveLicenseKey(OnlineKey));
             using (StartServer())
             {
-                var r = LicenseClient.DeactivateAsync(OnlineKey).Result;
+                var r = await LicenseClient.DeactivateAsync(OnlineKey);
                 Assert.False(r.Ok);
                 Assert.Equal("license_not_found", r.Code);
             }
@@ -160,15 +161,15 @@ namespace KitFlow.Tests
         }
 
         [Fact]
-        public void RefreshAsksTheServerOnlyWithAStoredKey()
+        public async Task RefreshAsksTheServerOnlyWithAStoredKey()
         {
             using (var server = StartServer())
             {
-                LicenseClient.RefreshIfNeededAsync().Wait();
+                await LicenseClient.RefreshIfNeededAsync();
                 Assert.Equal(0, server.Requests);
 
                 KitFlowLicense.SaveLicenseKey(OnlineKey);
-                LicenseClient.RefreshIfNeededAsync().Wait();
+                await LicenseClient.RefreshIfNeededAsync();
                 Assert.Equal(1, server.Requests);
                 Assert.Null(KitFlowLicense.ReadToken());
             }
