@@ -82,6 +82,7 @@ namespace KitFlow.TrueContour
                     if (sl[1] + ph > used) used = sl[1] + ph;
                 }
                 result.UsedLengthPerSheet.Add(used);
+                result.PartAreaPerSheet.Add(area * cnt);
             }
             return result;
         }
@@ -162,6 +163,7 @@ namespace KitFlow.TrueContour
             progress?.Invoke(1.0);
             result.Sheets = Math.Max(1, frames.Count);
             foreach (var u in usedLen) result.UsedLengthPerSheet.Add(u);
+            for (int s = 0; s < frames.Count; s++) result.PartAreaPerSheet.Add(recs.Where(r => r.Pl.Sheet == s).Sum(r => r.Ar));
             if (result.UsedLengthPerSheet.Count == 0) result.UsedLengthPerSheet.Add(0);
             result.TotalPartArea = totalArea;
             return result;
@@ -210,7 +212,7 @@ namespace KitFlow.TrueContour
                         qi++;
                         var pl = new NestPlacement { Id = g.inp.Id, Placed = true, Sheet = s, TargetMinX = sl[0], TargetMinYFromBottom = sl[1], Rotated180 = f };
                         result.Placements.Add(pl);
-                        recs.Add(new Rec { Pl = pl, Tmpl = tm, H = gH, Cur = c });
+                        recs.Add(new Rec { Pl = pl, Tmpl = tm, H = gH, Cur = c, Ar = g.ar });
                         totalArea += g.ar;
                         if (sl[1] + gH > usedLen[s]) usedLen[s] = sl[1] + gH;
                         any = true;
@@ -605,6 +607,6 @@ namespace KitFlow.TrueContour
             if (ix != null) foreach (var p in ix) if (Math.Abs(Clipper.Area(p)) > 1) return true;
             return false;
         }
-        private sealed class Rec { public NestPlacement Pl=null; public Paths64 Tmpl=null; public double H; public Paths64 Cur=null; }
+        private sealed class Rec { public NestPlacement Pl=null; public Paths64 Tmpl=null; public double H; public Paths64 Cur=null; public double Ar; }
     }
 }

@@ -92,8 +92,8 @@ namespace KitFlow.Tests
 
         public static IEnumerable<object[]> Engines() => new[]
         {
-            new object[] { "csharp", false }, new object[] { "trueshape", false }, new object[] { "truecontour", false },
-            new object[] { "fast", false }, new object[] { "kitflow", false }, new object[] { "tile", true }, new object[] { "auto", true },
+            new object[] { "csharp", false }, new object[] { "trueshape", false }, new object[] { "truecontour", false }, new object[] { "fast", false },
+            new object[] { "kitflow", false }, new object[] { "tile", false }, new object[] { "tile", true }, new object[] { "auto", true },
         };
 
         [Theory]
@@ -106,11 +106,20 @@ namespace KitFlow.Tests
                 : new[] { new[] { 140.0, 90 }, new[] { 140.0, 90 }, new[] { 140.0, 90 }, new[] { 70.0, 50 }, new[] { 70.0, 50 }, new[] { 70.0, 50 }, new[] { 60.0, 30 } };
             var pieces = sizes.Select((s, i) => { var r = layer.CreateRectangle2(i * 200, 1000, s[0], s[1]); r.Name = "P" + s[0] + "x" + s[1]; return r; }).ToList();
 
-            string report = NestingEngine.Run(pieces.ToList(), app, 300, 150, 2, 0, engine);
+            string report = NestingEngine.Run(pieces.ToList(), app, 300, 150, 2, 0, engine, frameInfo: true);
 
-            var frames = AssertNested(app.ActiveDocument.ActivePage, pieces);
+            var page = app.ActiveDocument.ActivePage;
+            var frames = AssertNested(page, pieces);
             Assert.Equal(2, frames.Count);
             Assert.StartsWith($"📐 {pieces.Count} patterns • 2 frames 30×15 cm", report);
+            if (engine == "csharp" || engine == "trueshape") return;
+            // The frame info label reports the area of the pieces on its frame.
+            var labels = page.Shapes.FindShapes(NestingEngine.FrameInfoName, cdrShapeType.cdrTextShape, true, null).Cast<Shape>();
+            foreach (var frame in frames)
+            {
+                double used = pieces.Where(p => Inside(Box(p), Box(frame))).Sum(p => p.SizeWidth * p.SizeHeight) / 1e6;
+                Assert.Contains($"Used {used:F2} m²", Story(labels.Single(l => Math.Abs(l.LeftX - frame.LeftX) < Tol)));
+            }
         }
     }
 }
