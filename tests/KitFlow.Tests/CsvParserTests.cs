@@ -5,16 +5,20 @@ using Xunit;
 
 namespace KitFlow.Tests
 {
-    public class CsvParserTests
+    public class CsvParserTests : IDisposable
     {
-        private static string Write(string content, Encoding encoding)
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kitflow-csv-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private string Write(string content, Encoding encoding)
         {
-            string path = Path.Combine(Path.GetTempPath(), "kitflow-csv-" + Guid.NewGuid().ToString("N") + ".csv");
+            string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllText(path, content, encoding);
             return path;
         }
 
-        private static string Write(string content) => Write(content, new UTF8Encoding(false));
+        private string Write(string content) => Write(content, new UTF8Encoding(false));
 
         [Fact]
         public void LoadingACsvGivesHeaderKeyedRowsAndHeaders()
@@ -59,7 +63,7 @@ namespace KitFlow.Tests
         [Fact]
         public void MissingEmptyAndHeaderlessFilesAreRejected()
         {
-            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+            string missing = Path.Combine(_dir, "missing.csv");
             Assert.Throws<FileNotFoundException>(() => CsvParser.Parse(missing));
             Assert.Throws<FileNotFoundException>(() => CsvParser.GetHeaders(missing));
 

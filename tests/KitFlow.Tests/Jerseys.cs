@@ -45,7 +45,8 @@ namespace KitFlow.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "kitflow-rows-" + Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllText(path, csv, new UTF8Encoding(false));
-            return CsvParser.Parse(path);
+            try { return CsvParser.Parse(path); }
+            finally { File.Delete(path); }
         }
 
         public static List<Shape> TopLevel(Page page) => page.Shapes.Cast<Shape>().ToList();
