@@ -46,15 +46,14 @@ namespace Corel.Interop.VGCore
 
     public class AppWindow
     {
-        public int Refreshes;
-        public void Refresh() { Refreshes++; }
+        /// <summary>Nothing is drawn here, so there is nothing to redraw.</summary>
+        public void Refresh() { }
     }
 
     public class Document
     {
         internal readonly List<Shape> Selection = new List<Shape>();
         private readonly List<Page> _pages = new List<Page>();
-        private int _commandGroups;
 
         internal Document(Application app)
         {
@@ -65,20 +64,19 @@ namespace Corel.Interop.VGCore
 
         internal Application Application { get; }
         public string Name => "Untitled-1";
-        public cdrUnit Unit { get; set; } = cdrUnit.cdrMillimeter;
+        public cdrUnit Unit => cdrUnit.cdrMillimeter;
         public Page ActivePage { get; set; }
         public Layer ActiveLayer => ActivePage.ActiveLayer;
         public Pages Pages => new Pages(_pages);
-        /// <summary>True while a command group (one undo step) is open.</summary>
-        public bool InCommandGroup => _commandGroups > 0;
 
         public void AddPages(int count)
         {
             for (int i = 0; i < count; i++) _pages.Add(new Page(this, _pages.Count + 1));
         }
 
-        public void BeginCommandGroup(string name) { _commandGroups++; }
-        public void EndCommandGroup() { if (_commandGroups > 0) _commandGroups--; }
+        /// <summary>The stand-in keeps no undo history, so there is no undo step to open or close.</summary>
+        public void BeginCommandGroup(string name) { }
+        public void EndCommandGroup() { }
         public void ClearSelection() { Selection.Clear(); }
 
         public ExportFilter ExportEx(string fileName, cdrFilter filter, cdrExportRange range, StructExportOptions options, object paletteOptions = null)

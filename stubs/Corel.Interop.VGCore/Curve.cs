@@ -18,7 +18,7 @@ namespace Corel.Interop.VGCore
             Paths.Add(sp);
         }
 
-        public SubPaths Subpaths => new SubPaths(Paths);
+        public Items<SubPath> Subpaths => new Items<SubPath>(Paths);
 
         /// <summary>Each subpath as a start element followed by one line element per further node.</summary>
         public CurveElement[] GetCurveInfo()
@@ -62,27 +62,20 @@ namespace Corel.Interop.VGCore
         public double PositionY { get; }
     }
 
-    public class SubPaths
+    /// <summary>A 1-based read-only collection (subpaths, nodes).</summary>
+    public class Items<T>
     {
-        private readonly List<SubPath> _paths;
-        internal SubPaths(List<SubPath> paths) { _paths = paths; }
-        public int Count => _paths.Count;
-        public SubPath Item(int index) => _paths[index - 1];
+        private readonly List<T> _items;
+        internal Items(List<T> items) { _items = items; }
+        public int Count => _items.Count;
+        public T Item(int index) => _items[index - 1];
     }
 
     public class SubPath
     {
         internal readonly List<Node> Points = new List<Node>();
         public bool Closed { get; internal set; } = true;
-        public Nodes Nodes => new Nodes(Points);
-    }
-
-    public class Nodes
-    {
-        private readonly List<Node> _nodes;
-        internal Nodes(List<Node> nodes) { _nodes = nodes; }
-        public int Count => _nodes.Count;
-        public Node Item(int index) => _nodes[index - 1];
+        public Items<Node> Nodes => new Items<Node>(Points);
     }
 
     public class Node

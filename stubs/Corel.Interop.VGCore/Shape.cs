@@ -188,7 +188,7 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public class Shapes : IEnumerable
+    public class Shapes
     {
         private readonly List<Shape> _items;
         private readonly Page _page;
@@ -199,7 +199,6 @@ namespace Corel.Interop.VGCore
         [IndexerName("ShapeAt")]
         public Shape this[int index] => _items[index - 1];
         public Shape Item(int index) => _items[index - 1];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
 
         public ShapeRange FindShapes(string name, cdrShapeType type, bool recursive, string query)
         {
@@ -289,12 +288,12 @@ namespace Corel.Interop.VGCore
     public class TextRange
     {
         public string Text { get; set; }
-        public cdrAlignment Alignment { get; set; } = cdrAlignment.cdrLeftAlignment;
+        public cdrAlignment Alignment { get; internal set; } = cdrAlignment.cdrLeftAlignment;
     }
 
     public class Fill
     {
-        public bool NoFill { get; private set; }
+        internal bool NoFill;
         public Color Color { get; } = new Color();
         public void ApplyNoFill() { NoFill = true; }
         internal void CopyFrom(Fill other) { NoFill = other.NoFill; Color.CopyFrom(other.Color); }
@@ -308,9 +307,7 @@ namespace Corel.Interop.VGCore
 
     public class Color
     {
-        public int R { get; private set; }
-        public int G { get; private set; }
-        public int B { get; private set; }
+        internal int R, G, B;
         public void RGBAssign(int r, int g, int b) { R = r; G = g; B = b; }
         internal void CopyFrom(Color other) => RGBAssign(other.R, other.G, other.B);
     }

@@ -49,7 +49,9 @@ namespace KitFlow.Tests
             finally { File.Delete(path); }
         }
 
-        public static List<Shape> TopLevel(Page page) => page.Shapes.Cast<Shape>().ToList();
+        public static List<Shape> Children(Shapes shapes) => Enumerable.Range(1, shapes.Count).Select(i => shapes[i]).ToList();
+
+        public static List<Shape> TopLevel(Page page) => Children(page.Shapes);
 
         public static List<Shape> Texts(Shape shape) => shape.Shapes.FindShapes(null, cdrShapeType.cdrTextShape, true, null).Cast<Shape>().ToList();
 

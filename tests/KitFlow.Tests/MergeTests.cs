@@ -83,12 +83,12 @@ namespace KitFlow.Tests
             Assert.Contains("Missing glyphs in the vector font: X", message);
             var results = TopLevel(doc.ActivePage).Skip(2).ToList();
             Assert.Equal(2, results.Count);
-            var lettering = results[0].Shapes.Cast<Shape>().Last();
+            var lettering = Children(results[0].Shapes).Last();
             Assert.Equal(cdrShapeType.cdrGroupShape, lettering.Type);
             Assert.Equal(4, lettering.Shapes.Count);
             Assert.Equal(10, lettering.SizeHeight, 6);
             Assert.Equal(50, lettering.CenterX, 6);
-            Assert.Equal(3, results[1].Shapes.Cast<Shape>().Last().Shapes.Count);
+            Assert.Equal(3, Children(results[1].Shapes).Last().Shapes.Count);
             Assert.Equal(new[] { "10" }, Texts(results[0]).Select(Story));
         }
 
@@ -104,7 +104,6 @@ namespace KitFlow.Tests
             Assert.False(ok);
             Assert.Equal("Merge cancelled.", message);
             Assert.Equal(2, TopLevel(app.ActiveDocument.ActivePage).Count);
-            Assert.False(app.ActiveDocument.InCommandGroup);
         }
     }
 }

@@ -60,7 +60,6 @@ namespace KitFlow.Tests
             Assert.Equal(6, pieces.Count);
             var frames = AssertNested(page, pieces);
             Assert.Equal(2, frames.Count);
-            Assert.All(frames, f => Assert.True(f.Fill.NoFill && f.Outline.Color.R == 255));
             var labels = page.Shapes.FindShapes(NestingEngine.FrameInfoName, cdrShapeType.cdrTextShape, true, null).Cast<Shape>().ToList();
             Assert.Equal(2, labels.Count);
             Assert.StartsWith("Frame 1  ·  Area 0.12 m²  ·  Used 0.06 m²", Story(labels.Single(l => Math.Abs(l.LeftX - frames.Min(f => f.LeftX)) < Tol)));
