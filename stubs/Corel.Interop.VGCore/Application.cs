@@ -26,7 +26,7 @@ namespace Corel.Interop.VGCore
         public Application() { ActiveDocument = new Document(this); }
 
         public Document ActiveDocument { get; }
-        public ShapeRange ActiveSelectionRange => new ShapeRange(ActiveDocument.Selection);
+        public ShapeRange ActiveSelectionRange => new ShapeRange(ActiveDocument.Selection, ActiveDocument);
         public AppWindow ActiveWindow { get; } = new AppWindow();
         public bool Optimization { get; set; }
         public bool EventsEnabled { get; set; } = true;

@@ -223,9 +223,10 @@ namespace Corel.Interop.VGCore
     public class ShapeRange : IEnumerable
     {
         private readonly List<Shape> _shapes;
+        private readonly Document _doc;
 
         public ShapeRange() : this(new Shape[0]) { }
-        internal ShapeRange(IEnumerable<Shape> shapes) { _shapes = new List<Shape>(shapes); }
+        internal ShapeRange(IEnumerable<Shape> shapes, Document doc = null) { _shapes = new List<Shape>(shapes); _doc = doc; }
 
         public int Count => _shapes.Count;
         [IndexerName("ShapeAt")]
@@ -237,9 +238,10 @@ namespace Corel.Interop.VGCore
         public ShapeRange Duplicate(double dx, double dy) => new ShapeRange(_shapes.ConvertAll(s => s.Duplicate(dx, dy)));
         public void Move(double dx, double dy) { foreach (var s in _shapes) s.Move(dx, dy); }
 
+        /// <summary>Selects exactly this range; an empty range from ActiveSelectionRange selects nothing.</summary>
         public void CreateSelection()
         {
-            var doc = _shapes.Count > 0 ? _shapes[0].Document : null;
+            var doc = _doc ?? (_shapes.Count > 0 ? _shapes[0].Document : null);
             if (doc == null) return;
             doc.Selection.Clear();
             doc.Selection.AddRange(_shapes);
