@@ -14,6 +14,7 @@ namespace KitFlow.Tests
             var front = Part(app, 0, 0, "Depan");
             var back = Part(app, 120, 0, "Belakang");
             var templates = Sizes("M", Template("M", "Depan", front), Template("M", "Belakang", back));
+            Assert.Equal(150, templates["M"]["Depan"].Height);
             var rows = Rows("nama,nomor,size\nBUDIMAN,10,M\nANDI,7,m\nSITI,5,XXL\n");
 
             var (ok, message) = Merge(new MergeEngine(), rows, app, templates);
