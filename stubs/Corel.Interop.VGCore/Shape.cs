@@ -85,11 +85,13 @@ namespace Corel.Interop.VGCore
             TextBottom = centre[1] - (b[3] - b[1]) / 2;
         }
 
-        /// <summary>Bounding box as {left, bottom, right, top}; an empty group gives zeros.</summary>
-        internal double[] Box()
+        internal double[] Box() => BoxOf(new[] { this });
+
+        /// <summary>Bounding box of the shapes as {left, bottom, right, top}; nothing to measure gives zeros.</summary>
+        internal static double[] BoxOf(IEnumerable<Shape> shapes)
         {
             var b = new[] { double.MaxValue, double.MaxValue, double.MinValue, double.MinValue };
-            Extend(b);
+            foreach (var s in shapes) s.Extend(b);
             return b[0] > b[2] ? new double[4] : b;
         }
 
@@ -263,12 +265,7 @@ namespace Corel.Interop.VGCore
             return g;
         }
 
-        private double[] Box()
-        {
-            var b = new[] { double.MaxValue, double.MaxValue, double.MinValue, double.MinValue };
-            foreach (var s in _shapes) s.Extend(b);
-            return b[0] > b[2] ? new double[4] : b;
-        }
+        private double[] Box() => Shape.BoxOf(_shapes);
 
         public double LeftX => Box()[0];
         public double BottomY => Box()[1];

@@ -32,24 +32,24 @@ namespace KitFlow.Tests
             return frames;
         }
 
-        private static Shape Jersey(Application app)
+        /// <summary>Three records merged into a two-part jersey group, then nested; six pieces in all.</summary>
+        private static (Application app, Shape jersey, bool ok, string message) MergeAndNest(string engine, bool newPage = false, bool frameInfo = false)
         {
+            var app = new Application();
             var range = app.CreateShapeRange();
             range.Add(Part(app, 0, 0, "Depan"));
             range.Add(Part(app, 120, 0, "Belakang"));
             var jersey = range.Group();
             jersey.Name = "Jersey";
-            return jersey;
+            var (ok, message) = Merge(new MergeEngine(), Rows("nama,nomor,size\nA,1,M\nB,2,M\nC,3,M\n"), app, Sizes("M", Template("M", "Group", jersey)),
+                useNesting: true, nestingEngine: engine, nestingNewPage: newPage, nestingFrameInfo: frameInfo);
+            return (app, jersey, ok, message);
         }
 
         [Fact]
         public void MergeThenNestFillsFramesWithLabelsAndReports()
         {
-            var app = new Application();
-            var jersey = Jersey(app);
-
-            var (ok, message) = Merge(new MergeEngine(), Rows("nama,nomor,size\nA,1,M\nB,2,M\nC,3,M\n"), app, Sizes("M", Template("M", "Group", jersey)),
-                useNesting: true, nestingEngine: "truecontour", nestingFrameInfo: true);
+            var (app, jersey, ok, message) = MergeAndNest("truecontour", frameInfo: true);
 
             Assert.True(ok, message);
             Assert.Contains("📐 6 patterns • 2 frames 30×40 cm", message);
@@ -68,11 +68,7 @@ namespace KitFlow.Tests
         [Fact]
         public void NestingOnNewPagesPutsEachSheetOnItsOwnPage()
         {
-            var app = new Application();
-            var jersey = Jersey(app);
-
-            var (ok, message) = Merge(new MergeEngine(), Rows("nama,nomor,size\nA,1,M\nB,2,M\nC,3,M\n"), app, Sizes("M", Template("M", "Group", jersey)),
-                useNesting: true, nestingEngine: "kitflow", nestingNewPage: true);
+            var (app, _, ok, message) = MergeAndNest("kitflow", newPage: true);
 
             Assert.True(ok, message);
             var pages = app.ActiveDocument.Pages;
