@@ -20,7 +20,7 @@ namespace KitFlow
         /// code must be added to all three or it is neither counted nor named.
         /// </summary>
         private const int RPC_E_SERVERCALL_RETRYLATER = unchecked((int)0x8001010A);
-        private const int RPC_E_SERVERCALL_REJECTED = unchecked((int)0x80010001);
+        private const int RPC_E_SERVERCALL_REJECTED = unchecked((int)0x8001010B);
         private const int RPC_E_CANTCALLOUT_ININPUTSYNCCALL = unchecked((int)0x8001010D);
         private const int RPC_E_DISCONNECTED = unchecked((int)0x80010108);
         private const int CO_E_NOTINITIALIZED = unchecked((int)0x800401F0);

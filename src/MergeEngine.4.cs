@@ -17,7 +17,7 @@ namespace KitFlow
         private void ReplaceTextToken(dynamic shape, Dictionary<string, string> record, Dictionary<string, string> tokenMap, double maxNameWidth, double maxNumberWidth, string autoFitMode)
         {
             string txt = string.Empty;
-            try { txt = (string)shape.Text.Story; } catch { return; }
+            try { txt = (string)shape.Text.Story.Text; } catch { return; }
             if (string.IsNullOrEmpty(txt)) return;
 
             // The whole trimmed story must equal a token key; text that only contains a token is
@@ -36,7 +36,7 @@ namespace KitFlow
             try { centerX = (double)shape.CenterX; } catch { }
 
             // Replace text
-            try { shape.Text.Story = newVal; }
+            try { shape.Text.Story.Text = newVal; }
             catch
             {
                 try { shape.Text.Contents = newVal; }

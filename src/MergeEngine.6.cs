@@ -214,16 +214,15 @@ namespace KitFlow
                 }
                 else // Left or Full
                 {
-                    // Left and justified text are centred on the original text's centre, the same
-                    // as centred text, not pinned to its left edge.
-                    finalShape.CenterX = textCenterX;
+                    // Left and justified text are pinned to the original text's left edge.
+                    finalShape.LeftX = textLeft;
                 }
                 finalShape.CenterY = textCenterY;
 
-                // Final width clamp
+                // Final width clamp: a row shrunk to the text's width fills the text's box.
                 if (totalWidth > textW && textW > 0)
                 {
-                    double cx = finalShape.CenterX;
+                    double cx = textCenterX;
                     finalShape.SizeWidth = textW;
                     finalShape.CenterX = cx;
                 }
@@ -300,7 +299,7 @@ namespace KitFlow
             Dictionary<string, Shape> map;
             if (!_charShapeCache.TryGetValue(groupName, out map))
             {
-                map = new Dictionary<string, Shape>(StringComparer.OrdinalIgnoreCase);
+                map = new Dictionary<string, Shape>(StringComparer.Ordinal);
                 try
                 {
                     Shapes shapes = fontGroup.Shapes;
@@ -310,9 +309,9 @@ namespace KitFlow
                         Shape shape = shapes[j];
                         string name = "";
                         try { name = (shape.Name ?? "").Trim(); } catch { }
-                        // Names are trimmed and matched without regard to case, so "a" and "A"
-                        // share one glyph. The first child with a name wins, and later duplicates
-                        // are ignored.
+                        // Names are trimmed and matched by case first, so "a" and "A" keep their
+                        // own glyphs. The first child with a name wins, and later duplicates are
+                        // ignored.
                         if (!string.IsNullOrEmpty(name) && !map.ContainsKey(name))
                             map[name] = shape;
                     }
@@ -322,7 +321,8 @@ namespace KitFlow
             }
 
             Shape found;
-            if (map.TryGetValue(charStr, out found)) return found;
+            // A letter with no glyph of its own case takes the other case's glyph.
+            if (map.TryGetValue(charStr, out found) || map.TryGetValue(charStr.ToUpperInvariant(), out found) || map.TryGetValue(charStr.ToLowerInvariant(), out found)) return found;
 
             // This records the miss. A null return makes the caller skip the character.
             _missingGlyphs.Add(charStr);

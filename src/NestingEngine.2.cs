@@ -257,9 +257,9 @@ namespace KitFlow
                         }
                     }
                     if (bestCol < 0) continue;
-                    // Items that would pass the frame bottom try the next frame; a new frame takes
-                    // any item at row 0, even one taller than maxRows.
-                    if (bestMax + rh > maxRows) continue;
+                    // Items that would pass the frame bottom try the next frame; an empty or new
+                    // frame takes any item at row 0, even one taller than maxRows.
+                    if (bestMax + rh > maxRows && frameMaxDepth[f] > 0) continue;
 
                     placedFrame = f;
                     placedCol = bestCol;

@@ -393,9 +393,10 @@ namespace KitFlow.TrueContour
                     try { nx[k] = (double)nd.PositionX; } catch { nx[k] = double.NaN; }
                     try { ny[k] = (double)nd.PositionY; } catch { ny[k] = double.NaN; }
 
-                    // The segment is read only from the second node onward, and its control points
-                    // are stored at the index of the node that ends that segment.
-                    if (k > 0)
+                    // The segment is read from the second node onward, and on a closed subpath from
+                    // the first node too, whose segment is the closing one. Its control points are
+                    // stored at the index of the node that ends that segment.
+                    if (k > 0 || isClosed)
                     {
                         try
                         {
@@ -429,9 +430,8 @@ namespace KitFlow.TrueContour
                     if (double.IsNaN(nx[prev]) || double.IsNaN(nx[cur])) continue;
 
                     part.SegTotal++;
-                    // The closing segment, where cur is 0, is always drawn straight, because no
-                    // curve data is stored for index 0.
-                    if (cur != 0 && hs[cur])
+                    // The closing segment, where cur is 0, uses the curve data stored for index 0.
+                    if (hs[cur])
                     {
                         part.SegCurved++;
                         FlattenCubic(loop, nx[prev], ny[prev], c1x[cur], c1y[cur], c2x[cur], c2y[cur], nx[cur], ny[cur], flattenTol, 0, part, maxPoints);
@@ -606,10 +606,10 @@ namespace KitFlow.TrueContour
             }
             // Plusieurs loops : aire extérieure moins celle des autres loops (trous).
             double overlap = unsignedArea - maxLoopArea;
-            // The net area is the largest loop minus all the others, floored at 0. Example: an
-            // outer loop of 100 and a hole of 20 give an unsignedArea of 120, an overlap of 20,
-            // and an area of 80.
-            part.Area = Math.Max(0, maxLoopArea - overlap);
+            // The net area is the area the loops fill under the even-odd rule: a loop inside
+            // another is a hole, a loop beside it adds its own area. Example: an outer loop of 100
+            // and a hole of 20 inside it give 80; two disjoint loops of 100 and 20 give 120.
+            part.Area = overlap > 0 ? Math.Abs(Clipper2Lib.Clipper.Area(Clipper2Lib.Clipper.Union(part.Loops, Clipper2Lib.FillRule.EvenOdd))) : maxLoopArea;
             // A single loop, or none, keeps its own area, 0 for none.
             if (part.Loops.Count <= 1) part.Area = maxLoopArea;
 
@@ -624,18 +624,21 @@ namespace KitFlow.TrueContour
             part.MinX = minX; part.MinY = minY;
             part.MaxX = maxX; part.MaxY = maxY;
 
-            // Signature : WxH (1 decimale), PointCount, Area nette et flag fallback.
+            // Signature : WxH (1 decimale), PointCount, Area nette, flag fallback et points.
             double widthMM = part.Width;
             double heightMM = part.Height;
             // The invariant culture fixes the decimal point in the signature. Example:
-            // 12.0x5.0|48|60.0|C for a true contour, and the final field is B for a fallback box.
+            // 12.0x5.0|48|60.0|C|0.0,0.0;12.0,0.0;... for a true contour, and the fifth field is B
+            // for a fallback box. The points, taken from the box corner, tell mirror images and
+            // other shapes of the same size, point count and area apart.
             part.Signature = string.Format(
                 System.Globalization.CultureInfo.InvariantCulture,
-                "{0:F1}x{1:F1}|{2}|{3:F1}|{4}",
+                "{0:F1}x{1:F1}|{2}|{3:F1}|{4}|{5}",
                 widthMM, heightMM,
                 part.PointCount,
                 part.Area,
-                part.IsFallbackBox ? "B" : "C"
+                part.IsFallbackBox ? "B" : "C",
+                string.Join("/", part.Loops.ConvertAll(l => string.Join(";", l.ConvertAll(p => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F1},{1:F1}", p.x - minX, p.y - minY)))))
             );
         }
 
@@ -676,6 +679,7 @@ namespace KitFlow.TrueContour
             string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "KitFlow");
             if (!System.IO.Directory.Exists(tempPath)) System.IO.Directory.CreateDirectory(tempPath);
             string tempFile = System.IO.Path.Combine(tempPath, string.Format("extract_{0:N}.svg", Guid.NewGuid()));
+            ShapeRange oldSelection = null;
 
             try
             {
@@ -685,9 +689,10 @@ namespace KitFlow.TrueContour
                 if (doc == null) { LogDebug("doc == null"); return false; }
 
                 // Sauvegarde la sélection courante puis sélectionne le shape à exporter
-                ShapeRange oldSelection = app.ActiveSelectionRange;
+                oldSelection = app.ActiveSelectionRange;
                 // The export below uses the selection range, so the shape must be the only
-                // selection. The previous selection is restored afterwards.
+                // selection. The previous selection is restored afterwards, also when the export
+                // throws.
                 shape.CreateSelection();
 
                 StructExportOptions exportOpts = new StructExportOptionsClass();
@@ -914,6 +919,9 @@ namespace KitFlow.TrueContour
             catch (Exception ex)
             {
                 LogDebug("Exception: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
+                if (oldSelection != null) {
+                    try { oldSelection.CreateSelection(); } catch { }
+                }
                 try { if (System.IO.File.Exists(tempFile)) System.IO.File.Delete(tempFile); } catch { }
                 return false;
             }

@@ -316,9 +316,9 @@ namespace KitFlow.TrueContour
         }
 
         private static Placed FindBest(Prepared p, List<Placed> others, Grid grid,
-            long W, long L, double? mustBeatScore = null)
+            long W, long L, decimal? mustBeatScore = null)
         {
-            double bestScore = mustBeatScore ?? double.MaxValue;
+            decimal bestScore = mustBeatScore ?? decimal.MaxValue;
             Placed bestPlaced = null;
 
             // Only the most recently placed VertexParts parts contribute vertex candidates.
@@ -370,8 +370,9 @@ namespace KitFlow.TrueContour
                     // Score is lexicographic. The sheet top after placement, in whole 5000-unit
                     // buckets (integer division), dominates; then the left edge, then the bottom
                     // edge. For example, tops 12345 and 14999 both fall in bucket 2, so the
-                    // more-left spot wins between them.
-                    double score = rise / SkylineBucket * 1e18 + (ax + o.Jx0) * 1e9 + (ay + o.Jy0);
+                    // more-left spot wins between them. The sum is exact in decimal, where a double
+                    // would round the bottom edge away.
+                    decimal score = rise / SkylineBucket * 1e18m + (ax + o.Jx0) * 1e9m + (ay + o.Jy0);
                     if (score >= bestScore) continue;
 
                     bestScore = score;

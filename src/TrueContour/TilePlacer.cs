@@ -118,9 +118,10 @@ namespace KitFlow.TrueContour
             {
                 double mnx, mny, mxx, mxy; BBox(outer, out mnx, out mny, out mxx, out mxy);
                 double pw = mxx - mnx, ph = mxy - mny;
-                // Shapes that match on size to 0.01 mm, vertex count and area rounded to 1 mm²
-                // share one cached template pair.
-                string key = pw.ToString("F2") + "x" + ph.ToString("F2") + "|" + outer.Count + "|" + Math.Abs(Area(outer)).ToString("F0");
+                // Shapes that match on size to 0.01 mm, vertex count, area rounded to 1 mm² and
+                // every vertex to 0.01 mm share one cached template pair.
+                string key = pw.ToString("F2") + "x" + ph.ToString("F2") + "|" + outer.Count + "|" + Math.Abs(Area(outer)).ToString("F0")
+                    + "|" + string.Join(";", outer.Select(q => (q.x - mnx).ToString("F2") + "," + (q.y - mny).ToString("F2")));
                 (Paths64 bl, Paths64 rt, double w, double h) t;
                 if (!tcache.TryGetValue(key, out t))
                 {
@@ -329,8 +330,9 @@ namespace KitFlow.TrueContour
         }
         /// <summary>
         /// Candidate x values are 0 and the left and right edges of placed parts, and candidate y
-        /// values are 0 and part tops, all within the sheet. The first spot without overlap, lowest
-        /// y then lowest x, wins.
+        /// values are 0 and part tops, all within the sheet. Edges are those of the grown outlines,
+        /// and a candidate puts the grown template's edge on them. The first spot without overlap,
+        /// lowest y then lowest x, wins.
         /// </summary>
         static bool FindSpot(Paths64 tmpl, double w, double h, List<Paths64> fg, double W, double L, out double nx, out double ny)
         {
@@ -338,7 +340,9 @@ namespace KitFlow.TrueContour
             if (w > W + 1e-6 || h > L + 1e-6) return false;
             var xs = new List<double> { 0 };
             var ys = new List<double> { 0 };
-            foreach (var p in fg) { var q = BB(p); xs.Add(q[0] / K); xs.Add(q[2] / K); ys.Add(q[3] / K); }
+            // The template's own growth below and left of its origin.
+            var t = BB(tmpl); double gx = -t[0] / K, gy = -t[1] / K;
+            foreach (var p in fg) { var q = BB(p); xs.Add(q[0] / K + gx); xs.Add(q[2] / K + gx); ys.Add(q[3] / K + gy); }
             xs = xs.Where(x => x >= -0.01 && x + w <= W + 0.01).Distinct().OrderBy(x => x).ToList();
             ys = ys.Where(y => y >= -0.01 && y + h <= L + 0.01).Distinct().OrderBy(y => y).ToList();
             foreach (double ty in ys)
@@ -502,8 +506,9 @@ namespace KitFlow.TrueContour
             var r = new List<double[]>();
             foreach (var s in all)
             {
-                // All slots are shifted so the lowest one sits at y = 1.
-                double x = s[0], y = s[1] - minY + 1;
+                // All slots are shifted so the lowest one sits at y = 1, or lower when the part
+                // would otherwise pass the sheet's length.
+                double x = s[0], y = s[1] - minY + Math.Min(1, L - h);
                 if (x >= -0.01 && y >= 0 && x + w <= W + 0.01 && y + h <= L) r.Add(new[] { x, y, s[2] });
             }
             r.Sort((a, b) => { int c = a[1].CompareTo(b[1]); return c != 0 ? c : a[0].CompareTo(b[0]); });

@@ -266,11 +266,11 @@ namespace KitFlow.TrueContour
         const int VertexParts = 12; // vertex candidates only against the last N placed (+ borders)
         const int VertexCap = 8;    // stride-sampled vertices per path per part
 
-        static Placed FindBest(Prepared p, List<Placed> others, Grid grid, long W, long L, double? mustBeatScore)
+        static Placed FindBest(Prepared p, List<Placed> others, Grid grid, long W, long L, decimal? mustBeatScore)
         {
             // With a bound passed in, only candidates scoring strictly lower can win; null means
             // any fitting candidate is taken.
-            double best = mustBeatScore ?? double.MaxValue; // sheet height REACHED (doc-bbox max semantics)
+            decimal best = mustBeatScore ?? decimal.MaxValue; // sheet height REACHED (doc-bbox max semantics)
             Placed res = null;
             int recentFrom = Math.Max(0, others.Count - VertexParts);
             long topD = 0;
@@ -324,7 +324,8 @@ namespace KitFlow.TrueContour
                     long yRes = Math.Max(topD, ay.Value + o.Jy1);
                     // Integer division buckets the reached height, so heights under 5 mm apart tie
                     // and the x term decides. Example: 12,400 µm and 14,900 µm both give bucket 2.
-                    double score = yRes / SkylineBucket * 1e18 + (ax + o.Jx0) * 1e9 + (ay.Value + o.Jy0);
+                    // Decimal keeps every term exact.
+                    decimal score = yRes / SkylineBucket * 1e18m + (ax + o.Jx0) * 1e9m + (ay.Value + o.Jy0);
                     if (score >= best) continue;
                     best = score;
                     res = new Placed
@@ -402,10 +403,13 @@ namespace KitFlow.TrueContour
                 {
                     var ns = new List<Placed>(); var ng = new Grid(cell);
                     sheets.Add(ns); grids.Add(ng);
-                    // A part that does not fit an empty sheet is reported unplaced, but its empty
-                    // sheet stays in the list and is counted.
+                    // A part that does not fit an empty sheet is reported unplaced, and its empty
+                    // sheet is dropped again.
                     if (!PlaceInto(pr, ns, ng, W, L))
+                    {
                         result.Placements.Add(new NestPlacement { Id = pr.Id, Placed = false });
+                        sheets.RemoveAt(sheets.Count - 1); grids.RemoveAt(grids.Count - 1);
+                    }
                 }
                 doneParts++;
                 if (progress != null && totParts > 0)
@@ -507,7 +511,10 @@ namespace KitFlow.TrueContour
                     var ns = new List<Placed>(); var ng = new Grid(cell);
                     sheets.Add(ns); grids.Add(ng);
                     if (!FastPlaceInto(pr, ns, ng, W, L))
+                    {
                         result.Placements.Add(new NestPlacement { Id = pr.Id, Placed = false });
+                        sheets.RemoveAt(sheets.Count - 1); grids.RemoveAt(grids.Count - 1);
+                    }
                 }
                 doneParts++;
                 // Linear progress here, unlike the squared curve in Place.
@@ -552,7 +559,7 @@ namespace KitFlow.TrueContour
             long topD = 0;
             foreach (var o in sheet) if (o.By1 > topD) topD = o.By1;
 
-            double best = double.MaxValue; int bestOi = -1; long bestAx = 0, bestAy = 0;
+            decimal best = decimal.MaxValue; int bestOi = -1; long bestAx = 0, bestAy = 0;
             var seen = new HashSet<long>(); // part-level dedup across orients, 0.1mm grid
 
             for (int oi = 0; oi < p.Orients.Count; oi++)
@@ -573,7 +580,7 @@ namespace KitFlow.TrueContour
                     long yRes = ay + o.Jy1 < topD ? topD : ay + o.Jy1;
                     // Bottom before left here, while FindBest ranks left before bottom inside a
                     // height bucket.
-                    double score = yRes / SkylineBucket * 1e18 + (ay + o.Jy0) * 1e9 + (ax + o.Jx0);
+                    decimal score = yRes / SkylineBucket * 1e18m + (ay + o.Jy0) * 1e9m + (ax + o.Jx0);
                     // The score is checked before Collides, so the costly polygon test only runs
                     // on candidates that could win.
                     if (score >= best) continue;

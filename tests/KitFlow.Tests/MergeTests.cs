@@ -65,9 +65,10 @@ namespace KitFlow.Tests
             var app = new Application();
             var jersey = Part(app, 0, 0, "Jersey");
             var font = app.CreateShapeRange();
-            foreach (var letter in "BUDI")
+            foreach (var letter in "BUDIi")
             {
-                var glyph = app.ActiveDocument.ActivePage.Shapes.AddCurve(new Curve(0, 0, 4, 0, 4, 5, 0, 5));
+                double w = letter == 'i' ? 1 : 4;
+                var glyph = app.ActiveDocument.ActivePage.Shapes.AddCurve(new Curve(0, 0, w, 0, w, 5, 0, 5));
                 glyph.Name = letter.ToString();
                 glyph.Move(500, 0);
                 font.Add(glyph);
@@ -77,19 +78,23 @@ namespace KitFlow.Tests
             Assert.True(MergeEngine.HasFontGroup(doc, "font_nama"));
             Assert.False(MergeEngine.HasFontGroup(doc, "font_nomor"));
 
-            var (ok, message) = Merge(new MergeEngine(), Rows("nama,nomor,size\nBUDI,10,M\nDIBX,7,M\n"), app,
+            var (ok, message) = Merge(new MergeEngine(), Rows("nama,nomor,size\nBUDI,10,M\nDIBX,7,M\nii,8,M\n"), app,
                 Sizes("M", Template("M", "Group", jersey)), useVectorName: true);
 
             Assert.True(ok, message);
             Assert.Contains("Missing glyphs in the vector font: X", message);
             var results = TopLevel(doc.ActivePage).Skip(2).ToList();
-            Assert.Equal(2, results.Count);
+            Assert.Equal(3, results.Count);
             var lettering = Children(results[0].Shapes).Last();
             Assert.Equal(cdrShapeType.cdrGroupShape, lettering.Type);
             Assert.Equal(4, lettering.Shapes.Count);
             Assert.Equal(10, lettering.SizeHeight, 6);
             Assert.Equal(50, lettering.CenterX, 6);
             Assert.Equal(3, Children(results[1].Shapes).Last().Shapes.Count);
+            // Lower-case letters have their own glyphs, and a row narrower than its text keeps the text's left edge.
+            var narrow = Children(results[2].Shapes).Last();
+            Assert.Equal(2 + 1 + 2, narrow.SizeWidth, 6);
+            Assert.Equal(38, narrow.LeftX, 6);
             Assert.Equal(new[] { "10" }, Texts(results[0]).Select(Story));
         }
 

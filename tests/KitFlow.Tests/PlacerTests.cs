@@ -47,6 +47,26 @@ namespace KitFlow.Tests
             var overlap = Clipper.Intersect(Outline(turned[0]), Outline(turned[1]), FillRule.NonZero);
             Assert.True(overlap.Sum(p => Math.Abs(Clipper.Area(p))) < 1, "the triangles overlap");
             Assert.Contains(turned, t => t.Curve.GetCurveInfo().Any(e => Math.Abs(e.PositionX - t.LeftX - 100) < 0.01 && Math.Abs(e.PositionY - t.TopY) < 0.01));
+
+            // Two halves of a square match in size, vertex count and area, but are not copies of each other.
+            // Named apart, they are tiled as two groups.
+            var halves = new[] { Triangle(), shapes.AddCurve(new Curve(100, 0, 100, 100, 0, 100)) };
+            halves[1].Name = "U";
+            NestingEngine.Run(halves.ToList(), app, 101, 160, 0, 180, "tile", drawFrame: false);
+            var halvesOverlap = Clipper.Intersect(Outline(halves[0]), Outline(halves[1]), FillRule.NonZero);
+            Assert.True(halvesOverlap.Sum(p => Math.Abs(Clipper.Area(p))) < 1, "the halves overlap");
+        }
+
+        [Fact]
+        public void GroupedTilingMovesAPartBesideAnotherAtTheGap()
+        {
+            NestInput Input(int id, double w) => new NestInput { Id = id, Loops = new PathsD { Clipper.MakePath(new[] { 0, 0, w, 0, w, 95, 0, 95 }) } };
+
+            // The narrow part fits beside the wide one only at the gap's distance from it.
+            var beside = TilePlacer.PlaceGrouped(new[] { Input(0, 60), Input(1, 35) }, 100, 100, 2);
+
+            Assert.Equal(1, beside.Sheets);
+            Assert.InRange(beside.Placements.Single(p => p.Id == 1).TargetMinX, 61.98, 62.02);
         }
 
         [Fact]
@@ -70,6 +90,7 @@ namespace KitFlow.Tests
             Assert.Equal(new[] { 10.0, 20, 60, 60 }, new[] { curve.MinX, curve.MinY, curve.MaxX, curve.MaxY });
             Assert.Equal("svg_export", svg.Method);
             Assert.Equal(2, svg.Loops.Count);
+            Assert.Equal(2300, svg.Area, 3);
             Assert.Equal(new[] { 10.0, 20, 90, 60 }, new[] { svg.MinX, svg.MinY, svg.MaxX, svg.MaxY }.Select(v => Math.Round(v, 6)));
             Assert.Contains(svg.Loops, l => l.Any(p => Math.Abs(p.x - 90) < 1e-6 && Math.Abs(p.y - 30) < 1e-6));
         }
