@@ -114,8 +114,11 @@ namespace KitFlow.TrueContour
             double kerf = gap * 0.5 * 0.995;
             // Кэш шаблона по геометрии (bbox+вершины+площадь): одинаковые фигуры строят шаблоны один раз.
             var tcache = new Dictionary<string, (Paths64 bl, Paths64 rt, double w, double h)>();
+            // The key lists every vertex, so it is built once per outline, not on every slot tried.
+            var byOuter = new Dictionary<PathD, (Paths64 bl, Paths64 rt, double w, double h)>();
             (Paths64 bl, Paths64 rt, double w, double h) TemplatesOf(PathD outer)
             {
+                if (byOuter.TryGetValue(outer, out var known)) return known;
                 double mnx, mny, mxx, mxy; BBox(outer, out mnx, out mny, out mxx, out mxy);
                 double pw = mxx - mnx, ph = mxy - mny;
                 // Shapes that match on size to 0.01 mm, vertex count, area rounded to 1 mm² and
@@ -131,6 +134,7 @@ namespace KitFlow.TrueContour
                     t = (ToI(n, kerf), ToI(Shift(rn, -rx, -ry), kerf), pw, ph);
                     tcache[key] = t;
                 }
+                byOuter[outer] = t;
                 return t;
             }
             // Прогресс по числу обработанных групп и одиночных деталей.
