@@ -1,8 +1,0 @@
-using System.Windows.Controls;
-
-namespace KitFlow
-{
-    public partial class KitFlowDocker : UserControl
-    {
-    }
-}
