@@ -6,9 +6,9 @@ using System.Threading;
 namespace KitFlow
 {
     /// <summary>
-    /// Диагностика COM-потоков Corel: подписка на AppDomain.FirstChanceException
-    /// считает RPC_E_WRONG_THREAD и родственные threading-COM HRESULT, пишет
-    /// строки в локальный лог и ничего не переключает в потоке.
+    /// CorelDRAW COM threading diagnostics: a handler on AppDomain.FirstChanceException
+    /// counts RPC_E_WRONG_THREAD and related threading COM HRESULTs, writes
+    /// lines to a local log and switches no thread.
     /// </summary>
     internal static class ComDiag
     {

@@ -13,8 +13,8 @@ namespace KitFlow
             [MarshalAs(UnmanagedType.IUnknown)] out object ppunk);
 
         /// <summary>
-        /// Возвращает уже запущенный (идентифицированный) объект COM по ProgID, как делает GetObject("", progId) в VBA.
-        /// Порядок: сначала CLSIDFromProgIDEx, затем GetActiveObject из ROT. Без создания нового экземпляра.
+        /// Returns the already running COM object for a ProgID, as GetObject("", progId) does in VBA.
+        /// First CLSIDFromProgIDEx, then GetActiveObject from the ROT. No new instance is created.
         /// </summary>
         public static object GetActiveObject(string progId)
         {
@@ -29,8 +29,8 @@ namespace KitFlow
         }
 
         /// <summary>
-        /// Возвращает запущенный экземпляр Corel к которому подключён плагин. Пробуем по версиям;
-        /// если запущенный не найден — создаём новый.
+        /// Returns the running CorelDRAW instance the add-in is attached to, trying each version;
+        /// if none is running, a new one is started.
         /// </summary>
         public static object GetCorelApp()
         {

@@ -248,7 +248,7 @@ namespace KitFlow
             if (KitFlow.TrueContour.NestEngineClient.EnginePath() == null)
                 issues.Add(new { level = "warn", message = "Fast net8 nesting engine not found — nesting will use the slower net48 fallback." });
 
-            //   cek group font di dokumen aktif (late-bind dynamic + MergeEngine.HasFontGroup)
+            //   font groups in the active document (late-bound dynamic + MergeEngine.HasFontGroup)
             if (hasDoc && (useVectorNumber || useVectorName))
             {
                 // The font-group checks run only with a confirmed document; a COM failure here

@@ -29,17 +29,17 @@ namespace KitFlow
         }
 
         /// <summary>
-        /// Kumpulkan jalur indeks (berbasis-1) tiap shape teks bertoken di bawah <paramref name="node"/>.
-        /// Shape bertipe 1–5 diabaikan; <paramref name="tokenMap"/> = token-text→kolom.
+        /// Collects the (1-based) index path of every token text shape under <paramref name="node"/>.
+        /// Shapes of type 1–5 are skipped; <paramref name="tokenMap"/> = token text→column.
         /// </summary>
         private static void CollectTokenPaths(Corel.Interop.VGCore.Shape node, int rootIdx, Dictionary<string, string> tokenMap, List<TokenPathEntry> outp, List<int> cur, int depth = 0)
         {
             // Depth limit keeps a deeply nested or cyclic group tree from recursing without end;
             // deeper shapes are silently skipped.
-            if (depth > 12) return; // keamanan rekursi
+            if (depth > 12) return; // recursion guard
             int type;
             try { type = (int)node.Type; } catch { return; }
-            if (type >= 1 && type <= 5) return; // tipe tanpa teks diabaikan
+            if (type >= 1 && type <= 5) return; // types without text are skipped
             if (type == 6) // cdrTextShape
             {
                 string raw;
@@ -71,8 +71,8 @@ namespace KitFlow
         }
 
         /// <summary>
-        /// Terapkan record lewat jalur indeks. Mengembalikan false bila jalur tidak dapat diikuti
-        /// atau (dengan <paramref name="validate"/>) token pada jalur tidak cocok dengan kolomnya.
+        /// Applies a record through the index paths. Returns false when a path cannot be followed
+        /// or (with <paramref name="validate"/>) the token on the path does not match its column.
         /// </summary>
         private bool ApplyRecordViaPaths(Corel.Interop.VGCore.Shape dupRoot, int rootIdx, List<TokenPathEntry> entries, Dictionary<string, string> record, Dictionary<string, string> tokenMap, double maxNameWidth, double maxNumberWidth, string autoFitMode, bool validate)
         {
@@ -95,7 +95,7 @@ namespace KitFlow
                         catch { return false; }
                         string mappedNow;
                         if (!tokenMap.TryGetValue(raw, out mappedNow) || !string.Equals(mappedNow, e.Column, StringComparison.OrdinalIgnoreCase))
-                            return false; // token tidak cocok → abort
+                            return false; // token does not match → abort
                     }
                     string newText;
                     // A column missing from the record writes an empty string rather than leaving
@@ -113,7 +113,7 @@ namespace KitFlow
             int shapeType = 0;
             try { shapeType = (int)shape.Type; } catch { }
             if (shapeType == 6) { ReplaceTextTokenTyped(shape, record, tokenMap, maxNameWidth, maxNumberWidth, autoFitMode); return; }
-            if (shapeType >= 1 && shapeType <= 5) return; // tipe tanpa teks
+            if (shapeType >= 1 && shapeType <= 5) return; // types without text
 
             Corel.Interop.VGCore.ShapeRange textShapes = null;
             try { textShapes = shape.Shapes.FindShapes(null, Corel.Interop.VGCore.cdrShapeType.cdrTextShape, true, null); }
@@ -144,7 +144,7 @@ namespace KitFlow
             {
                 ReplaceTextTokenTyped(shape, record, tokenMap, maxNameWidth, maxNumberWidth, autoFitMode);
             }
-            else // anak ditelusuri dari indeks terbesar ke terkecil
+            else // children are walked from the highest index to the lowest
             {
                 try
                 {

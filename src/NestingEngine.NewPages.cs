@@ -26,7 +26,7 @@ namespace KitFlow
         {
             try
             {
-                // IMPORTANTE: Crear páginas en document units reales (no en "% width").
+                // IMPORTANT: pages are created in real document units (not in "% width").
                 dynamic doc = corelApp.ActiveDocument;
                 List<List<NestPlacement>> placByPage = new List<List<NestPlacement>>();
                 for (int i = 0; i < sheets; i++) placByPage.Add(new List<NestPlacement>());
@@ -56,20 +56,20 @@ namespace KitFlow
                     {
                         var body = items[pl.Id].Shape;
 
-                        // mover al layer de la página.
+                        // move onto the page's layer.
                         try { if (layer != null) body.MoveToLayer(layer); } catch { }
 
                         if (pl.Rotated180)
                         {
                             try
                             {
-                                // Bounding-box 180: rotar sin estirar.
+                                // Bounding-box 180: rotate without stretching.
                                 body.Rotate(180);
                             }
                             catch { }
                         }
 
-                        // posicionar la pieza en la página.
+                        // position the piece on the page.
                         try
                         {
                             var lx = (double)body.LeftX; var by = (double)body.BottomY;
@@ -82,14 +82,14 @@ namespace KitFlow
                         if (pl.Sheet < framesShapes.Count) framesShapes[pl.Sheet].Add(body);
                     }
 
-                    // agrupar resultado 1 por página si se pide.
+                    // group the result, one per page, when asked.
                     if (framesShapes[pi].Count > 0)
                     {
                         try
                         {
                             dynamic sr = corelApp.CreateShapeRange();
                             foreach (var s in framesShapes[pi]) { try { sr.Add(s); } catch { } }
-                            // Centrar el resultado del grupo en la página
+                            // Centre the grouped result on the page
                             try
                             {
                                 double w = (double)sr.SizeWidth;

@@ -69,7 +69,7 @@ namespace KitFlow
                     || string.Equals(engine, "fast", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(engine, "kitflow", StringComparison.OrdinalIgnoreCase))
                 {
-                    // "auto"/"fast"/"kitflow" все работают через true-contour.
+                    // "auto"/"fast"/"kitflow" all run through true-contour.
                     return RunTrueContour(shapesData, (dynamic)corelApp,
                         widthDocUnits, lengthDocUnits, gapDocUnits,
                         minX, maxY, frameGapDoc, rotation, groupResult, unionGroups, drawFrame,

@@ -6,27 +6,27 @@ using Clipper2Lib;
 namespace KitFlow.TrueContour
 {
     /// <summary>
-    /// Extracteur de contours TRUE pour l'imbrication.
-    /// Ce module produit des poly-lignes en double précision, aplaties, mesurées et signées,
-    /// avec replis successifs : courbe, export SVG, nodes, union des enfants, rectangle englobant.
+    /// Extracts TRUE contours for nesting.
+    /// This module produces double-precision polylines, flattened, measured and signed,
+    /// with successive fallbacks: curve, SVG export, nodes, union of children, bounding rectangle.
     /// </summary>
     public static class ContourExtractor
     {
         /// <summary>
-        /// Extrait les contours vrais d'un shape Corel.
+        /// Extracts the true contours of a CorelDRAW shape.
         /// </summary>
-        /// <param name="flattenTol">Tolérance d'aplatissement des Bezier en unites document.</param>
-        /// <param name="maxPoints">Plafond du nombre de points total par objet (anti-explosion).</param>
-        /// <param name="unionGroups">Quand le shape n'expose aucune courbe exploitable, recompose la
-        /// geometrie de ses shapes enfants en unissant leurs contours vrais via Clipper.Union.</param>
-        /// <param name="allowSvgFallback">Autorise le repli par export SVG au niveau racine.</param>
+        /// <param name="flattenTol">Bezier flattening tolerance in document units.</param>
+        /// <param name="maxPoints">Cap on the total number of points per object (against blow-up).</param>
+        /// <param name="unionGroups">When the shape exposes no usable curve, rebuilds the
+        /// geometry from its child shapes by uniting their true contours with Clipper.Union.</param>
+        /// <param name="allowSvgFallback">Allows the SVG export fallback at the root level.</param>
         public static ExtractedPart Extract(Shape shape, double flattenTol = 0.5, int maxPoints = 1200, bool unionGroups = false, bool allowSvgFallback = true)
         {
             return Extract(shape, flattenTol, maxPoints, unionGroups, 0, allowSvgFallback);
         }
 
-        // Budget global de recompositions de groupes pour une extraction complète (récursion incluse).
-        // Remis à la valeur max en entrée de l'appel racine.
+        // Overall budget of group rebuilds for one complete extraction (recursion included).
+        // Reset to the maximum on entry to the root call.
         private const int UnionBudgetMax = 60;
         /// <summary>
         /// ThreadStatic gives each thread its own budget counter. Extractions running on different
@@ -35,8 +35,8 @@ namespace KitFlow.TrueContour
         /// </summary>
         [ThreadStatic] private static int _unionBudget;
 
-        // La profondeur 0 (appel racine) remet le compteur, qui reste ensuite partagé
-        // par toute l'arborescence. depth est un paramètre interne uniquement.
+        // Depth 0 (the root call) resets the counter, which is then shared
+        // by the whole tree. depth is an internal parameter only.
         private static ExtractedPart Extract(Shape shape, double flattenTol, int maxPoints, bool unionGroups, int depth, bool allowSvgFallback = true)
         {
             // The depth-0 call is the only one that refills the union budget. Recursive calls
@@ -54,8 +54,8 @@ namespace KitFlow.TrueContour
             }
             catch { }
 
-            // Étape 1 : extraction bulk via Curve.GetCurveInfo. Couvre rect, ellipse, polyline,
-            // courbes et shapes composés en une seule passe.
+            // Step 1: bulk extraction via Curve.GetCurveInfo. Covers rect, ellipse, polyline,
+            // curves and compound shapes in a single pass.
             object curve = null;
             // Reading Curve can throw for shapes that carry no curve; the null left behind skips
             // both curve-based steps.
@@ -76,7 +76,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Étape 1.5 : Export SVG (au niveau racine uniquement) si l'étape 1 n'a rien donné.
+            // Step 1.5: SVG export (at the root level only) if step 1 gave nothing.
             if (CountValidLoops(part) == 0 && depth == 0 && allowSvgFallback)
             {
                 try
@@ -95,7 +95,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Étape 2 fallback : parcours Curve.Subpaths / Nodes.
+            // Step 2 fallback: walk Curve.Subpaths / Nodes.
             if (curve != null && CountValidLoops(part) == 0)
             {
                 // The reset discards any loops of under 3 points that the bulk pass left behind,
@@ -112,8 +112,8 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Étape 3 fallback : si aucun parcours n'a rendu de courbe fermee, recueille les
-            // contours vrais des shapes enfants et les unit (profondeur limitée à 6).
+            // Step 3 fallback: if no walk gave a closed curve, collects the
+            // true contours of the child shapes and unites them (depth limited to 6).
             if (unionGroups && CountValidLoops(part) == 0 && depth < 6)
             {
                 var acc = new PathsD();
@@ -122,7 +122,7 @@ namespace KitFlow.TrueContour
                 int accPoints = 0;
                 foreach (var p in acc) accPoints += p.Count;
 
-                // Budget global + garde de points AVANT l'Union (anti-explosion sur canvas multi-enfants)
+                // Overall budget + point guard BEFORE the Union (against blow-up on multi-child canvases)
                 if (_unionBudget > 0 && acc.Count > 0 && accPoints <= 4000)
                 {
                     try
@@ -139,7 +139,7 @@ namespace KitFlow.TrueContour
                             // the single-envelope test from passing.
                             foreach (var l in unioned) if (Clipper2Lib.Clipper.Area(l) > 1.0) bigLoops++;
 
-                            // Garantit une seule enveloppe extérieure
+                            // Ensures a single outer envelope
                             if (bigLoops == 1)
                             {
                                 PathsD toUse = unioned;
@@ -178,7 +178,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Étape 4 fallback : bbox
+            // Step 4 fallback: bbox
             if (CountValidLoops(part) == 0)
             {
                 part.IsFallbackBox = true;
@@ -191,8 +191,8 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Recueille les contours vrais des shapes enfants (extraction récursive à depth+1),
-        /// pour que l'appelant les unisse ensuite en une seule boucle.
+        /// Collects the true contours of the child shapes (recursive extraction at depth+1),
+        /// so that the caller then unites them into a single loop.
         /// </summary>
         private static void CollectChildContours(object shape, double flattenTol, int maxPoints, bool unionGroups, int depth, PathsD into)
         {
@@ -208,7 +208,7 @@ namespace KitFlow.TrueContour
 
             for (int i = 1; i <= count; i++)
             {
-                // Budget global : plus un seul Shapes.Item ni un seul Extract une fois le budget épuisé.
+                // Overall budget: not one more Shapes.Item or Extract once the budget is spent.
                 if (_unionBudget <= 0) return;
                 // The budget is spent once per child visited, before Shapes.Item and the recursive
                 // Extract, at every depth. A root whose children each hold children spends one
@@ -222,7 +222,7 @@ namespace KitFlow.TrueContour
 
                 int ct = -1;
                 try { ct = (int)child.Type; } catch { }
-                // Les enfants de type 6 sont ignorés.
+                // Children of type 6 are skipped.
                 if (ct == 6) continue;
 
                 // The child's extraction runs at depth + 1, so it skips the SVG step and cannot
@@ -241,7 +241,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Compte les loops contenant au moins 3 points.
+        /// Counts the loops holding at least 3 points.
         /// </summary>
         private static int CountValidLoops(ExtractedPart part)
         {
@@ -252,7 +252,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Réinitialise les géométries de la pièce avant un nouvel essai.
+        /// Resets the part's geometry before a new attempt.
         /// </summary>
         private static void ResetGeom(ExtractedPart part)
         {
@@ -261,12 +261,12 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // ÉTAPE 1 — extraction bulk via Curve.GetCurveInfo
+        // STEP 1 — bulk extraction via Curve.GetCurveInfo
         // =====================================================================
 
         /// <summary>
-        /// Extraction bulk : récupère tous les éléments de la courbe d'un coup via
-        /// Curve.GetCurveInfo, puis construit les loops en aplatissant les cubiques.
+        /// Bulk extraction: reads all the curve's elements at once via
+        /// Curve.GetCurveInfo, then builds the loops by flattening the cubics.
         /// </summary>
         private static void BuildFromCurveBulk(dynamic curve, ExtractedPart part, double flattenTol, int maxPoints)
         {
@@ -275,10 +275,10 @@ namespace KitFlow.TrueContour
             if (n <= 0) return;
 
             PathD loop = null;
-            double lastX = 0, lastY = 0;       // dernier point posé
-            double c1X = 0, c1Y = 0;            // premier control point (en attente)
+            double lastX = 0, lastY = 0;       // last point placed
+            double c1X = 0, c1Y = 0;            // first control point (pending)
             double c2X = 0, c2Y = 0;            // second control point
-            int pendingCtrl = 0;                // 0=pas de ctrl, 1=ctrl1 reçu, 2=ctrl1+ctrl2 reçus
+            int pendingCtrl = 0;                // 0=no ctrl, 1=ctrl1 received, 2=ctrl1+ctrl2 received
 
             // The loop stops at maxPoints total points for the part, not per loop. The subpath
             // being built when the cap is hit is still closed at the end if it has 3 points.
@@ -293,7 +293,7 @@ namespace KitFlow.TrueContour
                 {
                     // Element type 0 begins a subpath. Any loop in progress is committed first,
                     // and control points pending from the previous subpath are dropped.
-                    case 0:  // Début de nouvelle sous-chaine
+                    case 0:  // Start of a new subpath
                         Close(ref loop, part);
                         loop = new PathD();
                         AddPoint(loop, x, y, part);
@@ -301,7 +301,7 @@ namespace KitFlow.TrueContour
                         pendingCtrl = 0;
                         break;
 
-                    case 1:  // Ligne
+                    case 1:  // Line
                         if (loop == null) { loop = new PathD(); }
                         part.SegTotal++; part.SegStraight++;
                         AddPoint(loop, x, y, part);
@@ -312,12 +312,12 @@ namespace KitFlow.TrueContour
                     // Control points are buffered until the curve element that ends them arrives.
                     // A third control point in a row overwrites the second one; it does not start
                     // a new pair.
-                    case 3:  // Point de contrôle
+                    case 3:  // Control point
                         if (pendingCtrl == 0) { c1X = x; c1Y = y; pendingCtrl = 1; }
                         else                  { c2X = x; c2Y = y; pendingCtrl = 2; }
                         break;
 
-                    case 2:  // Courbe (cubique si deux points de contrôle reçus)
+                    case 2:  // Curve (cubic if two control points were received)
                         // A curve element arriving before any start element opens a new loop at
                         // its end point, and no segment is counted for it.
                         if (loop == null) { loop = new PathD(); AddPoint(loop, x, y, part); lastX = x; lastY = y; pendingCtrl = 0; break; }
@@ -345,12 +345,12 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // ÉTAPE 1b — fallback parcours par nodes
+        // STEP 1b — fallback walk by nodes
         // =====================================================================
 
         /// <summary>
-        /// Fallback Curve.Nodes : itère chaque sous-chemin puis chaque node via
-        /// Subpaths.Item(sp).Nodes.Item(k) et son Segment (Type 1 = courbe).
+        /// Curve.Nodes fallback: iterates each subpath then each node via
+        /// Subpaths.Item(sp).Nodes.Item(k) and its Segment (Type 1 = curve).
         /// </summary>
         private static void BuildFromCurveNodes(dynamic curve, ExtractedPart part, double flattenTol, int maxPoints)
         {
@@ -375,7 +375,7 @@ namespace KitFlow.TrueContour
                 bool isClosed = true;
                 try { isClosed = (bool)subpath.Closed; } catch { }
 
-                // Accumulateurs par node : position, segment courbe ou non, points de contrôle
+                // Per-node accumulators: position, curved segment or not, control points
                 var nx = new double[nN];
                 var ny = new double[nN];
                 var hs = new bool[nN];
@@ -414,8 +414,8 @@ namespace KitFlow.TrueContour
                     }
                 }
 
-                // Construit les points du sous-chemin en respectant Closed :
-                // un chemin ouvert ne reboucle pas du dernier node vers le premier.
+                // Builds the subpath's points respecting Closed:
+                // an open path does not loop back from the last node to the first.
                 var loop = new PathD();
                 AddPoint(loop, nx[0], ny[0], part);
                 // A closed subpath of nN nodes has nN segments, the last one running from node
@@ -452,7 +452,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Aplatit une courbe de Bezier cubique récursivement jusqu'à atteindre la tolérance.
+        /// Flattens a cubic Bezier curve recursively until the tolerance is reached.
         /// </summary>
         private static void FlattenCubic(
             PathD loop,
@@ -464,7 +464,7 @@ namespace KitFlow.TrueContour
             // shared maxPoints cap usually stops it far sooner.
             if (depth >= 18 || part.PointCount >= maxPoints) return;
 
-            // Critère de planéité : somme des distances des points de contrôle à la corde P0-P3.
+            // Flatness test: sum of the control points' distances to the chord P0-P3.
             double d1 = PointLineDistance(x1, y1, x0, y0, x3, y3);
             double d2 = PointLineDistance(x2, y2, x0, y0, x3, y3);
             // The curve counts as flat when the two control points together lie within tol of the
@@ -489,7 +489,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Calcule la distance d'un point P a une ligne definie par deux points A et B.
+        /// Computes the distance from a point P to a line defined by two points A and B.
         /// </summary>
         private static double PointLineDistance(double px, double py, double ax, double ay, double bx, double by)
         {
@@ -509,7 +509,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Ajoute un point au loop avec dédoublonnage de point identique consécutif.
+        /// Adds a point to the loop, dropping an identical consecutive point.
         /// </summary>
         private static void AddPoint(PathD loop, double x, double y, ExtractedPart part)
         {
@@ -527,7 +527,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Ajoute le loop courant à la pièce s'il compte au moins 3 points.
+        /// Adds the current loop to the part if it holds at least 3 points.
         /// </summary>
         private static void Close(ref PathD loop, ExtractedPart part)
         {
@@ -538,11 +538,11 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // ÉTAPE 2 — fallback BBox (jamais de pièce absente)
+        // STEP 2 — BBox fallback (never a missing part)
         // =====================================================================
 
         /// <summary>
-        /// Rectangle de fallback : LeftX/TopY + Width/Height, marqué fallback.
+        /// Fallback rectangle: LeftX/TopY + Width/Height, marked fallback.
         /// </summary>
         private static void BuildFallbackBox(dynamic shape, ExtractedPart part)
         {
@@ -556,7 +556,7 @@ namespace KitFlow.TrueContour
             try { w    = (double)shape.SizeWidth; } catch { w = 0; }
             try { h    = (double)shape.SizeHeight; } catch { h = 0; }
 
-            // Dimensions nulles ou illisibles : rectangle minimal de 1x1 ancré en LeftX/TopY.
+            // Zero or unreadable dimensions: minimal 1x1 rectangle anchored at LeftX/TopY.
             if (w <= 0) w = 1d;
             if (h <= 0) h = 1d;
 
@@ -571,11 +571,11 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // FINALISATION : metrics + bbox + signature
+        // FINALISATION: metrics + bbox + signature
         // =====================================================================
 
         /// <summary>
-        /// Calcule la bbox globale, l'aire nette et la signature de la pièce.
+        /// Computes the overall bbox, the net area and the part's signature.
         /// </summary>
         private static void Finalize(ExtractedPart part)
         {
@@ -597,14 +597,14 @@ namespace KitFlow.TrueContour
                 unsignedArea += Math.Abs(ShoelaceArea(l));
             }
 
-            // Aire du loop le plus grand (typiquement le loop extérieur).
+            // Area of the largest loop (typically the outer loop).
             double maxLoopArea = 0;
             foreach (var l in part.Loops)
             {
                 double a = Math.Abs(ShoelaceArea(l));
                 if (a > maxLoopArea) maxLoopArea = a;
             }
-            // Plusieurs loops : aire extérieure moins celle des autres loops (trous).
+            // Several loops: outer area minus that of the other loops (holes).
             double overlap = unsignedArea - maxLoopArea;
             // The net area is the area the loops fill under the even-odd rule: a loop inside
             // another is a hole, a loop beside it adds its own area. Example: an outer loop of 100
@@ -613,7 +613,7 @@ namespace KitFlow.TrueContour
             // A single loop, or none, keeps its own area, 0 for none.
             if (part.Loops.Count <= 1) part.Area = maxLoopArea;
 
-            // Bbox par defaut si aucun point
+            // Default bbox if there is no point
             if (part.Loops.Count == 0)
             {
                 // Without loops the bounds would stay at MaxValue/MinValue, so they are forced to
@@ -624,7 +624,7 @@ namespace KitFlow.TrueContour
             part.MinX = minX; part.MinY = minY;
             part.MaxX = maxX; part.MaxY = maxY;
 
-            // Signature : WxH (1 decimale), PointCount, Area nette, flag fallback et points.
+            // Signature: WxH (1 decimal), PointCount, net Area, fallback flag and points.
             double widthMM = part.Width;
             double heightMM = part.Height;
             // The invariant culture fixes the decimal point in the signature. Example:
@@ -643,7 +643,7 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Aire signée Shoelace d'un loop fermé.
+        /// Signed Shoelace area of a closed loop.
         /// </summary>
         private static double ShoelaceArea(PathD loop)
         {
@@ -661,7 +661,7 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // ÉTAPE 3 — Export SVG via ExportEx
+        // STEP 3 — SVG export via ExportEx
         // =====================================================================
         private static void LogDebug(string msg)
         {
@@ -688,7 +688,7 @@ namespace KitFlow.TrueContour
                 var doc = app.ActiveDocument;
                 if (doc == null) { LogDebug("doc == null"); return false; }
 
-                // Sauvegarde la sélection courante puis sélectionne le shape à exporter
+                // Saves the current selection then selects the shape to export
                 oldSelection = app.ActiveSelectionRange;
                 // The export below uses the selection range, so the shape must be the only
                 // selection. The previous selection is restored afterwards, also when the export
@@ -713,7 +713,7 @@ namespace KitFlow.TrueContour
                     expflt.Version = 1;
                     expflt.Encoding = 0;
                     expflt.Styling = 0;
-                    // Textes convertis en courbes pour obtenir des chemins exploitables.
+                    // Texts are converted to curves to get usable paths.
                     expflt.TextAsCurves = true;
                     expflt.EmbedImages = false;
                     expflt.UseDecimalPrecision = true;
@@ -726,7 +726,7 @@ namespace KitFlow.TrueContour
                     LogDebug("expflt == null (ExportEx returned null)");
                 }
 
-                // Restaurer la sélection d'avant l'extraction
+                // Restore the selection from before the extraction
                 if (oldSelection != null) {
                     try { oldSelection.CreateSelection(); } catch { }
                 }
@@ -735,10 +735,10 @@ namespace KitFlow.TrueContour
 
                 string svgContent = System.IO.File.ReadAllText(tempFile);
 
-                // Nettoyage fichier temp
+                // Temp file cleanup
                 try { System.IO.File.Delete(tempFile); } catch { }
 
-                // 1. Charger le document XML SVG directement depuis la memoire texte
+                // 1. Load the SVG XML document directly from the text in memory
                 var xdoc = new System.Xml.XmlDocument();
                 var settings = new System.Xml.XmlReaderSettings
                 {
@@ -819,7 +819,7 @@ namespace KitFlow.TrueContour
                             for (int i = 0; i < 36; i++) {
                                 // 36 vertices at 10-degree steps, starting at angle 0 on the
                                 // positive X axis.
-                                double theta = i * Math.PI / 18.0; // pas de 10 degrés
+                                double theta = i * Math.PI / 18.0; // 10-degree step
                                 path.Add(new PointD(cx + r * Math.Cos(theta), cy + r * Math.Sin(theta)));
                             }
                             parsedPaths.Add(path);
@@ -839,7 +839,7 @@ namespace KitFlow.TrueContour
                         if (rx > 0 && ry > 0) {
                             var path = new PathD();
                             for (int i = 0; i < 36; i++) {
-                                double theta = i * Math.PI / 18.0; // pas de 10 degrés
+                                double theta = i * Math.PI / 18.0; // 10-degree step
                                 path.Add(new PointD(cx + rx * Math.Cos(theta), cy + ry * Math.Sin(theta)));
                             }
                             parsedPaths.Add(path);
@@ -854,7 +854,7 @@ namespace KitFlow.TrueContour
                     return false;
                 }
 
-                // 2. Mesurer bounding box des chemins SVG
+                // 2. Measure the bounding box of the SVG paths
                 double minX = double.MaxValue, minY = double.MaxValue;
                 double maxX = double.MinValue, maxY = double.MinValue;
                 foreach (var path in parsedPaths)
@@ -878,13 +878,13 @@ namespace KitFlow.TrueContour
                 if (svgW <= 1e-6) svgW = 1.0;
                 if (svgH <= 1e-6) svgH = 1.0;
 
-                // 3. Récupérer les dimensions Corel et le coin supérieur gauche
+                // 3. Read the CorelDRAW dimensions and the top-left corner
                 double corW = shape.SizeWidth;
                 double corH = shape.SizeHeight;
                 double leftX = shape.LeftX;
                 double topY = shape.TopY;
 
-                // 4. Transformer et normaliser les coordonnées SVG en coordonnées globales Corel
+                // 4. Transform and normalise the SVG coordinates into global CorelDRAW coordinates
                 foreach (var path in parsedPaths)
                 {
                     PathD loop = new PathD();
@@ -894,8 +894,8 @@ namespace KitFlow.TrueContour
                         double normY = (pt.y - minY) / svgH;
 
                         double finalX = leftX + normX * corW;
-                        // SVG : origine en haut à gauche, Y vers le bas
-                        // CDR : Y vers le haut
+                        // SVG: origin at the top left, Y downward
+                        // CDR: Y upward
                         double finalY = topY - normY * corH;
 
                         loop.Add(new PointD(finalX, finalY));
@@ -927,7 +927,7 @@ namespace KitFlow.TrueContour
             }
         }
 
-        // Parseur minimal de l'attribut d des chemins SVG (M, L, H, V, C, Z)
+        // Minimal parser for the d attribute of SVG paths (M, L, H, V, C, Z)
         private static List<PathD> ParseSvgPath(string d, double flattenTol)
         {
             var paths = new List<PathD>();
@@ -1078,7 +1078,7 @@ namespace KitFlow.TrueContour
                         break;
                 }
 
-                // Garantit la progression sur une commande ou un caractère non géré
+                // Ensures progress on an unhandled command or character
                 if (idx == before) idx++;
             }
 
@@ -1092,7 +1092,7 @@ namespace KitFlow.TrueContour
             // This uses the same depth-18 limit and flatness test as FlattenCubic, but no point
             // cap and no duplicate removal apply.
             if (depth >= 18) return;
-            // Même critère d'aplatissement que FlattenCubic, sans plafond de points.
+            // Same flattening test as FlattenCubic, with no point cap.
             double d1 = PointLineDistanceSimple(x1, y1, x0, y0, x3, y3);
             double d2 = PointLineDistanceSimple(x2, y2, x0, y0, x3, y3);
             if (d1 + d2 <= tol) return;
@@ -1132,7 +1132,7 @@ namespace KitFlow.TrueContour
             if (d[idx] == '-' || d[idx] == '+') idx++;
             while (idx < len && (char.IsDigit(d[idx]) || d[idx] == '.' || d[idx] == 'e' || d[idx] == 'E' || d[idx] == '-' || d[idx] == '+'))
             {
-                // Un signe ne fait partie du nombre qu'après un exposant
+                // A sign is part of the number only after an exponent
                 if ((d[idx] == '-' || d[idx] == '+') && d[idx - 1] != 'e' && d[idx - 1] != 'E') break;
                 idx++;
             }
@@ -1155,12 +1155,12 @@ namespace KitFlow.TrueContour
         }
 
         // ============================================================
-        // EXTRACTION SVG GROUPÉE POUR L'IMBRICATION
+        // GROUPED SVG EXTRACTION FOR NESTING
         // ============================================================
 
         /// <summary>
-        /// Exporte en masse tous les objets d'un coup via SVG et traverse le document SVG
-        /// pour isoler le path correspondant à chaque objet grâce à des identifiants uniques (id).
+        /// Exports all the objects at once via SVG and walks the SVG document
+        /// to isolate the path of each object through unique identifiers (id).
         /// </summary>
         public static void ExtractBulkViaSvg(List<KeyValuePair<int, object>> shapesToExtract, double flattenTol, ExtractedPart[] parts)
         {
@@ -1178,7 +1178,7 @@ namespace KitFlow.TrueContour
                 dynamic doc = app.ActiveDocument;
                 if (doc == null) return;
 
-                // Attribue des noms uniques et rassemble les objets
+                // Assigns unique names and gathers the objects
                 var originalNames = new Dictionary<int, string>();
                 dynamic shapeRange = null;
                 try { shapeRange = app.CreateShapeRange(); }
@@ -1226,10 +1226,10 @@ namespace KitFlow.TrueContour
                     LogDebug("Bulk SVG Export Error: " + exSvg.Message);
                 }
 
-                // Vider la sélection
+                // Clear the selection
                 doc.ClearSelection();
 
-                // Restaurer les noms d'origine
+                // Restore the original names
                 foreach (var pair in shapesToExtract)
                 {
                     // The names are restored before the file is checked, so a failed export still
@@ -1241,7 +1241,7 @@ namespace KitFlow.TrueContour
 
                 if (!System.IO.File.Exists(tempFile)) return;
 
-                // Charger l'SVG et parser par id
+                // Load the SVG and parse by id
                 string svgContent = System.IO.File.ReadAllText(tempFile);
                 try { System.IO.File.Delete(tempFile); } catch { }
 
@@ -1275,7 +1275,7 @@ namespace KitFlow.TrueContour
 
                         if (parsedPaths.Count > 0)
                         {
-                            // Mesurer bounding box
+                            // Measure the bounding box
                             double minX = double.MaxValue, minY = double.MaxValue;
                             double maxX = double.MinValue, maxY = double.MinValue;
                             foreach (var path in parsedPaths)
@@ -1300,7 +1300,7 @@ namespace KitFlow.TrueContour
                             double leftX = (double)partShape.LeftX;
                             double topY = (double)partShape.TopY;
 
-                            // Ajouter les points transformés
+                            // Add the transformed points
                             foreach (var path in parsedPaths)
                             {
                                 var loop = new PathD();

@@ -5,14 +5,14 @@ using Clipper2Lib;
 
 namespace KitFlow.TrueContour
 {
-    /// <summary>Раскладка одинаковых деталей решёткой: шаблон (базовый + повёрнутый на 180°), опускание к дну.</summary>
+    /// <summary>Lattice layout of identical parts: a template (base + turned 180°), dropped to the bottom.</summary>
     public static class TilePlacer
     {
         /// <summary>
         /// Coordinates are scaled to an integer grid of 1000 units per mm for Clipper, so 0.001 mm
         /// is the finest step, and every Paths64 here is in grid units.
         /// </summary>
-        private const double K = 1000.0; // 1000 ед./мм — целочисленная сетка
+        private const double K = 1000.0; // 1000 units/mm — integer grid
 
         /// <summary>
         /// Lays out identical copies of the first part only. Every sheet uses the same slot list,
@@ -88,17 +88,17 @@ namespace KitFlow.TrueContour
         }
 
         /// <summary>
-        /// Групповая раскладка: детали одной группы с одинаковыми размерами укладываются общей решёткой,
-        /// детали без группы — по одной, по убыванию площади. Затем каждая рама уплотняется к дну,
-        /// а детали последних рам переносятся в свободные места предыдущих.
-        /// progress: 0..0.85 = группы; 0.85..0.95 = уплотнение; 1 = готово. </summary>
+        /// Grouped layout: parts of one group with the same size are laid in a shared lattice,
+        /// parts without a group one by one, largest area first. Then each frame is compacted to the bottom,
+        /// and parts of the last frames move into free spots of earlier ones.
+        /// progress: 0..0.85 = groups; 0.85..0.95 = compaction; 1 = done. </summary>
         public static NestResult PlaceGrouped(IList<NestInput> parts, double W, double L, double gap,
                                               bool allowRot = true, Action<double> progress = null)
         {
             var result = new NestResult();
             if (parts == null || parts.Count == 0) return result;
             if (gap < 0) gap = 0;
-            // Внешний контур и его площадь считаются один раз на деталь.
+            // The outer outline and its area are computed once per part.
             var outers = new List<(NestInput inp, PathD outer, double ar)>();
             foreach (var p in parts)
             {
@@ -110,9 +110,9 @@ namespace KitFlow.TrueContour
             if (outers.Count == 0) { result.UsedLengthPerSheet.Add(0); return result; }
             var frames = new List<List<Paths64>>(); var usedLen = new List<double>(); double totalArea = 0;
             var recs = new List<Rec>();
-            // Шаблоны раздуваются на половину зазора с запасом 0,5%.
+            // Templates are inflated by half the gap with a 0.5% margin.
             double kerf = gap * 0.5 * 0.995;
-            // Кэш шаблона по геометрии (bbox+вершины+площадь): одинаковые фигуры строят шаблоны один раз.
+            // Template cache by geometry (bbox+vertices+area): identical shapes build their templates once.
             var tcache = new Dictionary<string, (Paths64 bl, Paths64 rt, double w, double h)>();
             // The key lists every vertex, so it is built once per outline, not on every slot tried.
             var byOuter = new Dictionary<PathD, (Paths64 bl, Paths64 rt, double w, double h)>();
@@ -137,23 +137,23 @@ namespace KitFlow.TrueContour
                 byOuter[outer] = t;
                 return t;
             }
-            // Прогресс по числу обработанных групп и одиночных деталей.
+            // Progress by the number of groups and single parts done.
             int unitDone = 0, unitTotal = 0;
             Action tick = () => { unitDone++; if (unitTotal > 0) progress?.Invoke(0.85 * unitDone / unitTotal); };
-            // Группы: одна группа и одинаковые размеры, по убыванию наибольшей площади.
+            // Groups: one group and the same size, largest area first.
             var cots = outers.Where(x => !string.IsNullOrEmpty(x.inp.Group)).GroupBy(x =>
                 {
                     double bx0, by0, bx1, by1; BBox(x.outer, out bx0, out by0, out bx1, out by1);
                     return string.Format("{0}|{1:F1}x{2:F1}", x.inp.Group, bx1 - bx0, by1 - by0);
                 })
                 .OrderByDescending(g => g.Max(x => x.ar)).ToList();
-            // Детали без группы — по одной, по убыванию площади.
+            // Parts without a group — one by one, largest area first.
             var wrk = outers.Where(x => string.IsNullOrEmpty(x.inp.Group)).OrderByDescending(x => x.ar).ToList();
             unitTotal = cots.Count + wrk.Count;
             unitDone = 0;
             foreach (var g in cots) { HPack(g.ToList(), true); tick(); }
             foreach (var w in wrk) { HPack(new List<(NestInput, PathD, double)> { w }, false); tick(); }
-            // Уплотнение каждой рамы к дну.
+            // Each frame is compacted to the bottom.
             for (int s = 0; s < frames.Count; s++)
             {
                 // Compact moves TargetMinYFromBottom and Cur for every part on the frame, and the
@@ -227,11 +227,11 @@ namespace KitFlow.TrueContour
             }
         }
 
-        /// <summary>Опускание деталей рамы к дну: до 4 проходов, пока хоть одна деталь сдвинулась. </summary>
+        /// <summary>Drops a frame's parts to the bottom: up to 4 passes while at least one part moved. </summary>
         static void Compact(List<Rec> rs, double gap)
         {
             if (rs.Count < 2) return;
-            // Каждую деталь опускаем к дну бинарным поиском свободной позиции, снизу вверх.
+            // Each part is dropped to the bottom by a binary search for a free position, from the bottom up.
             for (int pass = 0; pass < 4; pass++)
             {
                 // Sorting bottom-up lets the lower parts settle first, freeing room for the parts
@@ -270,9 +270,9 @@ namespace KitFlow.TrueContour
             return true;
         }
 
-        /// <summary>Сведение рам: рам может стать меньше, но не больше.
-        /// Детали последних рам (от меньших к большим) переносятся в первое свободное место любой предыдущей рамы.
-        /// Пустые рамы удаляются, оставшиеся уплотняются к дну и получают новую использованную длину. </summary>
+        /// <summary>Merges frames: the frame count can go down but never up.
+        /// Parts of the last frames (smallest first) move into the first free spot of any earlier frame.
+        /// Empty frames are removed; the rest are compacted to the bottom and get a new used length. </summary>
         static void ConsolidateFrames(List<List<Paths64>> frames, List<Rec> recs, List<double> usedLen, double W, double L, double gap)
         {
             if (frames.Count < 2) return;
@@ -562,8 +562,8 @@ namespace KitFlow.TrueContour
                 if (a > best) { best = a; outer = lp; }
             }
             if (best <= 0) return null;
-            // Упрощаем внешний контур (допуск не больше половины зазора), чтобы ускорить Clipper;
-            // если упрощение не удалось, остаётся исходный контур.
+            // The outer outline is simplified (tolerance at most half the gap) to speed up Clipper;
+            // if simplifying fails, the original outline stays.
             double mnx, mny, mxx, mxy; BBox(outer, out mnx, out mny, out mxx, out mxy);
             // The simplification tolerance is the smaller of 0.4% of the larger side and half the
             // gap. For example, a 200 mm part with a 2 mm gap gives min(0.8, 1) = 0.8 mm. A zero
