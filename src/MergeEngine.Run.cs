@@ -112,7 +112,7 @@ namespace KitFlow
                 var allDuplicatedShapes = new List<Corel.Interop.VGCore.Shape>();
                 var preExtractedContours = new Dictionary<string, KitFlow.TrueContour.ExtractedPart>();
 
-                // --- PRE-EXTRACT CONTOUR MANIFOLDS ---
+                // Pre-extract contours
                 // We scan custom templates to find unique SizePieceKeys and pre-extract their exact mathematical contours BEFORE duplicating.
                 if (useNesting && (string.Equals(nestingEngine, "truecontour", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(nestingEngine, "auto", StringComparison.OrdinalIgnoreCase)
@@ -510,7 +510,7 @@ namespace KitFlow
                 }
                 swTotal.Stop();
 
-                // --- PHASE 3: nesting ---
+                // Nesting
                 // Runs inside the same BeginCommandGroup as the merge, so one Ctrl+Z undoes both.
                 string nestNote = string.Empty;
                 if (useNesting)

@@ -15,7 +15,7 @@ namespace KitFlow
         {
             try
             {
-                // Step 1 - get the active document and its active layer
+                // Get the active document and its active layer
                 dynamic corelTyped   = corelApp;
                 dynamic activeDoc    = corelTyped.ActiveDocument;
                 dynamic activeLayer  = activeDoc.ActiveLayer;
@@ -57,10 +57,10 @@ namespace KitFlow
                 if (frameShape == null)
                     return null;
 
-                // Step 2 - name it so it can be recognised as the frame
+                // Name it so it can be recognised as the frame
                 try { frameShape.Name = FrameName; } catch { }
 
-                // Step 3 - put dimensions and position on it
+                // Put dimensions and position on it
                 try { frameShape.SizeWidth  = widthDocUnits; } catch { }
                 // Size and position are set again after creation so whichever create call
                 // succeeded, the frame ends up exactly width by length with its top-left at
@@ -69,7 +69,7 @@ namespace KitFlow
                 try { frameShape.LeftX      = frameLeft; } catch { }
                 try { frameShape.TopY       = frameTop; } catch { }
 
-                // Step 4 - UNFILLED with red outline
+                // UNFILLED with red outline
                 try { frameShape.Fill.ApplyNoFill(); } catch { }
 
                 double outlineWidth = 0;
@@ -79,7 +79,7 @@ namespace KitFlow
                 try { frameShape.Outline.Width = outlineWidth; } catch { }
                 try { frameShape.Outline.Color.RGBAssign(255, 0, 0); } catch { }
 
-                // Step 5 - push to back so kit pieces sit visually ON TOP.
+                // Push to back so kit pieces sit visually ON TOP.
                 try { frameShape.OrderToBack(); } catch { }
 
                 // Any failure outside the guarded steps also ends in null, so callers must check

@@ -10,8 +10,7 @@ namespace KitFlow
     {
         /// <summary>
         /// Runs one nesting pass: extract outlines, place them on sheets, move the originals, then
-        /// return a text report. Comments above the newPage and frameInfo parameters are existing
-        /// ones.
+        /// return a text report.
         /// </summary>
         private static string RunTrueContour(List<ShapeData> items, dynamic corelApp,
             double widthDocUnits, double lengthDocUnits, double gapDocUnits,
@@ -19,9 +18,9 @@ namespace KitFlow
             bool groupResult = true, bool unionGroups = false, bool drawFrame = true, string mode = "truecontour",
             Action<string, int, string> progress = null,
             Dictionary<string, TrueContour.ExtractedPart> preExtractedContours = null,
-            // NEW (v1.8.2): when true, each sheet is written onto its own freshly added page instead of the original page
+            // when true, each sheet is written onto its own freshly added page instead of the original page
             bool newPage = false,
-            // NEW (v1.8.5): when true, a small badge on each frame shows the sheet's info
+            // when true, a small badge on each frame shows the sheet's info
             bool frameInfo = false)
         {
             // Scale used for contour extraction, taken from the document unit; falls back to 0.5 if it cannot be read
@@ -140,7 +139,7 @@ namespace KitFlow
 
             if (newPage)
             {
-                // NEW (v1.8.2): place each sheet's patterns onto their own freshly added page
+                // place each sheet's patterns onto their own freshly added page
                 NestingEngine.PlaceOnNewPages(corelApp, res, items, widthDocUnits, lengthDocUnits, colCount, sheetGroups, groupResult, progress);
             }
             else
@@ -222,7 +221,7 @@ namespace KitFlow
                 // Final organization: after all the parts are placed, write the result as ONE group per sheet (per column)
                 if (groupResult) NestingEngine.GroupFrames(corelApp, sheetGroups);
 
-                // NEW (v1.8.5): optional per-sheet info badge; non-essential, so failures do not break an otherwise-complete nest.
+                // optional per-sheet info badge; non-essential, so failures do not break an otherwise-complete nest.
                 if (frameInfo && drawFrame)
                 {
                     int unitMode = 3; // fallback when the document unit cannot be read

@@ -54,7 +54,7 @@ namespace KitFlow.TrueContour
             }
             catch { }
 
-            // Step 1: bulk extraction via Curve.GetCurveInfo. Covers rect, ellipse, polyline,
+            // Bulk extraction via Curve.GetCurveInfo. Covers rect, ellipse, polyline,
             // curves and compound shapes in a single pass.
             object curve = null;
             // Reading Curve can throw for shapes that carry no curve; the null left behind skips
@@ -76,7 +76,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Step 1.5: SVG export (at the root level only) if step 1 gave nothing.
+            // SVG export (at the root level only) if the bulk extraction gave nothing.
             if (CountValidLoops(part) == 0 && depth == 0 && allowSvgFallback)
             {
                 try
@@ -95,7 +95,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Step 2 fallback: walk Curve.Subpaths / Nodes.
+            // Fallback: walk Curve.Subpaths / Nodes.
             if (curve != null && CountValidLoops(part) == 0)
             {
                 // The reset discards any loops of under 3 points that the bulk pass left behind,
@@ -112,7 +112,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Step 3 fallback: if no walk gave a closed curve, collects the
+            // Fallback: if no walk gave a closed curve, collects the
             // true contours of the child shapes and unites them (depth limited to 6).
             if (unionGroups && CountValidLoops(part) == 0 && depth < 6)
             {
@@ -178,7 +178,7 @@ namespace KitFlow.TrueContour
                 }
             }
 
-            // Step 4 fallback: bbox
+            // Fallback: bbox
             if (CountValidLoops(part) == 0)
             {
                 part.IsFallbackBox = true;
@@ -261,7 +261,7 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // STEP 1 — bulk extraction via Curve.GetCurveInfo
+        // Bulk extraction via Curve.GetCurveInfo
         // =====================================================================
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // STEP 1b — fallback walk by nodes
+        // Fallback walk by nodes
         // =====================================================================
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // STEP 2 — BBox fallback (never a missing part)
+        // BBox fallback (never a missing part)
         // =====================================================================
 
         /// <summary>
@@ -661,7 +661,7 @@ namespace KitFlow.TrueContour
         }
 
         // =====================================================================
-        // STEP 3 — SVG export via ExportEx
+        // SVG export via ExportEx
         // =====================================================================
         private static void LogDebug(string msg)
         {
