@@ -144,14 +144,14 @@ namespace KitFlow
             {
                 dynamic doc = app.ActiveDocument;
                 int toUnit = (int)doc.Unit;
-                spacingInDocUnits = (double)app.ConvertUnits(spacingMm, 3, toUnit); // 3 = millimeters
-                nestingWidthInDocUnits = (double)app.ConvertUnits(nestingWidthMm, 3, toUnit);
-                nestingLengthInDocUnits = (double)app.ConvertUnits(nestingLengthMm, 3, toUnit);
-                nestingGapInDocUnits = (double)app.ConvertUnits(nestingGapMm, 3, toUnit);
+                spacingInDocUnits = (double)app.ConvertUnits(spacingMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
+                nestingWidthInDocUnits = (double)app.ConvertUnits(nestingWidthMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
+                nestingLengthInDocUnits = (double)app.ConvertUnits(nestingLengthMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
+                nestingGapInDocUnits = (double)app.ConvertUnits(nestingGapMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
                 // Zero means no width limit, so it is passed through unconverted and keeps its
                 // meaning in any unit.
-                if (maxNameWidthMm > 0) maxNameWidthInDocUnits = (double)app.ConvertUnits(maxNameWidthMm, 3, toUnit);
-                if (maxNumberWidthMm > 0) maxNumberWidthInDocUnits = (double)app.ConvertUnits(maxNumberWidthMm, 3, toUnit);
+                if (maxNameWidthMm > 0) maxNameWidthInDocUnits = (double)app.ConvertUnits(maxNameWidthMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
+                if (maxNumberWidthMm > 0) maxNumberWidthInDocUnits = (double)app.ConvertUnits(maxNumberWidthMm, (int)Corel.Interop.VGCore.cdrUnit.cdrMillimeter, toUnit);
             }
             catch
             {

@@ -40,7 +40,7 @@ namespace KitFlow
             int type;
             try { type = (int)node.Type; } catch { return; }
             if (type >= 1 && type <= 5) return; // types without text are skipped
-            if (type == 6) // cdrTextShape
+            if (type == (int)Corel.Interop.VGCore.cdrShapeType.cdrTextShape)
             {
                 string raw;
                 try { raw = node.Text.Story.Text ?? ""; }
@@ -112,7 +112,7 @@ namespace KitFlow
         {
             int shapeType = 0;
             try { shapeType = (int)shape.Type; } catch { }
-            if (shapeType == 6) { ReplaceTextTokenTyped(shape, record, tokenMap, maxNameWidth, maxNumberWidth, autoFitMode); return; }
+            if (shapeType == (int)Corel.Interop.VGCore.cdrShapeType.cdrTextShape) { ReplaceTextTokenTyped(shape, record, tokenMap, maxNameWidth, maxNumberWidth, autoFitMode); return; }
             if (shapeType >= 1 && shapeType <= 5) return; // types without text
 
             Corel.Interop.VGCore.ShapeRange textShapes = null;
@@ -140,7 +140,7 @@ namespace KitFlow
 
             if (type >= 1 && type <= 5) return;
 
-            if (type == 6) // cdrTextShape
+            if (type == (int)Corel.Interop.VGCore.cdrShapeType.cdrTextShape)
             {
                 ReplaceTextTokenTyped(shape, record, tokenMap, maxNameWidth, maxNumberWidth, autoFitMode);
             }

@@ -78,7 +78,7 @@ namespace KitFlow
             // Simple non-text shapes carry no placeholder text.
             if (sType >= 1 && sType <= 5) return;
 
-            if (sType == 6)
+            if (sType == (int)Corel.Interop.VGCore.cdrShapeType.cdrTextShape)
             {
                 string text = string.Empty;
                 bool gotText = false;

@@ -64,7 +64,7 @@ namespace KitFlow
 				try
 				{
 					// If conversion fails the factor stays 1, so the label is still drawn.
-					dynamic tmpV = corelApp.ConvertUnits(1.0, docUnit, 4);
+					dynamic tmpV = corelApp.ConvertUnits(1.0, docUnit, (int)cdrUnit.cdrCentimeter);
 					mPerDocUnit = (double)tmpV;
 				}
 				catch
@@ -83,7 +83,7 @@ namespace KitFlow
 				double textOffset = 8.0;
 				try
 				{
-					dynamic tmpV = corelApp.ConvertUnits(8.0, 3, docUnit);
+					dynamic tmpV = corelApp.ConvertUnits(8.0, (int)cdrUnit.cdrMillimeter, docUnit);
 					textOffset = (double)tmpV;
 				}
 				catch
@@ -112,7 +112,7 @@ namespace KitFlow
 				}
 				try
 				{
-					dynamic tmpV = corelApp.ConvertUnits(14.0, 3, docUnit);
+					dynamic tmpV = corelApp.ConvertUnits(14.0, (int)cdrUnit.cdrMillimeter, docUnit);
 					double textSize = (double)tmpV;
 					// A non-positive converted size is ignored, and the default height is kept.
 					if (textSize > 0.0)

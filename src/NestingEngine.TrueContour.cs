@@ -25,9 +25,9 @@ namespace KitFlow
         {
             // Scale used for contour extraction, taken from the document unit; falls back to 0.5 if it cannot be read
             double u = widthDocUnits / 1000.0;
-            // ConvertUnits(0.3, 3, unit) turns 0.3 of unit code 3 into document units; any COM
+            // ConvertUnits turns 0.3 mm into document units; any COM
             // failure keeps the width/1000 value set just above.
-            try { u = (double)corelApp.ConvertUnits(0.3, 3, (int)corelApp.ActiveDocument.Unit); }
+            try { u = (double)corelApp.ConvertUnits(0.3, (int)cdrUnit.cdrMillimeter, (int)corelApp.ActiveDocument.Unit); }
             catch { }
             // Extraction needs a positive scale, so zero or a negative conversion result falls
             // back to 0.5.
@@ -224,7 +224,7 @@ namespace KitFlow
                 // optional per-sheet info badge; non-essential, so failures do not break an otherwise-complete nest.
                 if (frameInfo && drawFrame)
                 {
-                    int unitMode = 3; // fallback when the document unit cannot be read
+                    int unitMode = (int)cdrUnit.cdrMillimeter; // fallback when the document unit cannot be read
                     try { unitMode = (int)corelApp.ActiveDocument.Unit; } catch { }
                     for (int c = 0; c < colCount; c++)
                     {

@@ -53,10 +53,9 @@ namespace KitFlow
                 try
                 {
                     dynamic doc = ((dynamic)corelApp).ActiveDocument;
-                    // Corel unit code 3 is taken as millimetres, so the 50 mm frame gap becomes
-                    // document units. If the conversion throws, the raw value 50 is kept and read
-                    // as document units.
-                    frameGapDoc = (double)((dynamic)corelApp).ConvertUnits(FrameGapMm, 3, (int)doc.Unit);
+                    // The 50 mm frame gap becomes document units. If the conversion throws, the raw
+                    // value 50 is kept and read as document units.
+                    frameGapDoc = (double)((dynamic)corelApp).ConvertUnits(FrameGapMm, (int)cdrUnit.cdrMillimeter, (int)doc.Unit);
                 }
                 catch { }
 

@@ -222,8 +222,8 @@ namespace KitFlow.TrueContour
 
                 int ct = -1;
                 try { ct = (int)child.Type; } catch { }
-                // Children of type 6 are skipped.
-                if (ct == 6) continue;
+                // Text children are skipped.
+                if (ct == (int)cdrShapeType.cdrTextShape) continue;
 
                 // The child's extraction runs at depth + 1, so it skips the SVG step and cannot
                 // reset the shared budget.
@@ -291,9 +291,9 @@ namespace KitFlow.TrueContour
 
                 switch (type)
                 {
-                    // Element type 0 begins a subpath. Any loop in progress is committed first,
+                    // A start element begins a subpath. Any loop in progress is committed first,
                     // and control points pending from the previous subpath are dropped.
-                    case 0:  // Start of a new subpath
+                    case (int)cdrCurveElementType.cdrElementStart:  // Start of a new subpath
                         Close(ref loop, part);
                         loop = new PathD();
                         AddPoint(loop, x, y, part);
@@ -301,7 +301,7 @@ namespace KitFlow.TrueContour
                         pendingCtrl = 0;
                         break;
 
-                    case 1:  // Line
+                    case (int)cdrCurveElementType.cdrElementLine:  // Line
                         if (loop == null) { loop = new PathD(); }
                         part.SegTotal++; part.SegStraight++;
                         AddPoint(loop, x, y, part);
@@ -312,12 +312,12 @@ namespace KitFlow.TrueContour
                     // Control points are buffered until the curve element that ends them arrives.
                     // A third control point in a row overwrites the second one; it does not start
                     // a new pair.
-                    case 3:  // Control point
+                    case (int)cdrCurveElementType.cdrElementControl:  // Control point
                         if (pendingCtrl == 0) { c1X = x; c1Y = y; pendingCtrl = 1; }
                         else                  { c2X = x; c2Y = y; pendingCtrl = 2; }
                         break;
 
-                    case 2:  // Curve (cubic if two control points were received)
+                    case (int)cdrCurveElementType.cdrElementCurve:  // Curve (cubic if two control points were received)
                         // A curve element arriving before any start element opens a new loop at
                         // its end point, and no segment is counted for it.
                         if (loop == null) { loop = new PathD(); AddPoint(loop, x, y, part); lastX = x; lastY = y; pendingCtrl = 0; break; }
