@@ -135,8 +135,8 @@ namespace KitFlow
                                     {
                                         if (!NestingEngine.TryNestKey(piece, out _, out _, out string sizeKey, out _, out _)) continue;
                                         if (preExtractedContours.ContainsKey(sizeKey)) continue;
-                                        object polyOriginal = NestingEngine.PreExtractContour(corelApp, piece, nestingUnion);
-                                        if (polyOriginal != null) preExtractedContours[sizeKey] = (TrueContour.ExtractedPart)polyOriginal;
+                                        var polyOriginal = NestingEngine.PreExtractContour(corelApp, piece, nestingUnion);
+                                        if (polyOriginal != null) preExtractedContours[sizeKey] = polyOriginal;
                                     }
                                 }
                                 catch { }

@@ -16,8 +16,8 @@ namespace KitFlow
             try
             {
                 // Get the active document and its active layer
-                dynamic corelTyped   = corelApp;
-                dynamic activeDoc    = corelTyped.ActiveDocument;
+                dynamic app          = corelApp;
+                dynamic activeDoc    = app.ActiveDocument;
                 dynamic activeLayer  = activeDoc.ActiveLayer;
 
                 // Try CreateRectangle2 first, fall back to CreateRectangle
@@ -75,7 +75,7 @@ namespace KitFlow
                 double outlineWidth = 0;
                 // ConvertUnits turns a fixed 0.25 mm hairline into the document's own unit; if the
                 // call fails the width stays 0.
-                try { outlineWidth = (double)corelTyped.ConvertUnits(0.25, (int)cdrUnit.cdrMillimeter, (int)activeDoc.Unit); } catch { }
+                try { outlineWidth = (double)app.ConvertUnits(0.25, (int)cdrUnit.cdrMillimeter, (int)activeDoc.Unit); } catch { }
                 try { frameShape.Outline.Width = outlineWidth; } catch { }
                 try { frameShape.Outline.Color.RGBAssign(255, 0, 0); } catch { }
 

@@ -16,7 +16,6 @@ namespace KitFlow
 		{
 			try
 			{
-				dynamic ActiveDocument = corelApp.ActiveDocument;
 				foreach (List<Shape> frShapes in framesShapes)
 				{
 					if (frShapes.Count < 2)
@@ -60,31 +59,29 @@ namespace KitFlow
 		{
 			try
 			{
-				double mPerDocUnit = 1.0;
+				double cmPerDocUnit = 1.0;
 				try
 				{
 					// If conversion fails the factor stays 1, so the label is still drawn.
-					dynamic tmpV = corelApp.ConvertUnits(1.0, docUnit, (int)cdrUnit.cdrCentimeter);
-					mPerDocUnit = (double)tmpV;
+					cmPerDocUnit = (double)corelApp.ConvertUnits(1.0, docUnit, (int)cdrUnit.cdrCentimeter);
 				}
 				catch
 				{
 				}
-				double frameAreaDocUnits = widthDocUnits * mPerDocUnit * (frameLenDocUnits * mPerDocUnit);
-				double usedAreaDocUnits = partAreaDocUnits * mPerDocUnit * mPerDocUnit;
+				double frameAreaCm2 = widthDocUnits * cmPerDocUnit * (frameLenDocUnits * cmPerDocUnit);
+				double usedAreaCm2 = partAreaDocUnits * cmPerDocUnit * cmPerDocUnit;
 				// Clamped at zero so that overlap or rounding never shows a negative empty area.
-				double emptyAreaDocUnits = Math.Max(0.0, frameAreaDocUnits - usedAreaDocUnits);
+				double emptyAreaCm2 = Math.Max(0.0, frameAreaCm2 - usedAreaCm2);
 				// The guard avoids dividing by zero for a degenerate frame. For example, used 3 of
 				// a frame of 4 gives 75.0%.
-				double efficiency = ((frameAreaDocUnits > 1E-09) ? (usedAreaDocUnits / frameAreaDocUnits * 100.0) : 0.0);
-				string labelText = $"Frame {frameIndex + 1}  ·  Area {frameAreaDocUnits / 10000.0:F2} m²  ·  Used {usedAreaDocUnits / 10000.0:F2} m²  ·  Empty {emptyAreaDocUnits / 10000.0:F2} m²  ·  Eff {efficiency:F1}%";
-				dynamic ActiveDocument = corelApp.ActiveDocument;
-				dynamic ActiveLayer = ActiveDocument.ActiveLayer;
+				double efficiency = ((frameAreaCm2 > 1E-09) ? (usedAreaCm2 / frameAreaCm2 * 100.0) : 0.0);
+				string labelText = $"Frame {frameIndex + 1}  ·  Area {frameAreaCm2 / 10000.0:F2} m²  ·  Used {usedAreaCm2 / 10000.0:F2} m²  ·  Empty {emptyAreaCm2 / 10000.0:F2} m²  ·  Eff {efficiency:F1}%";
+				dynamic activeDoc = corelApp.ActiveDocument;
+				dynamic activeLayer = activeDoc.ActiveLayer;
 				double textOffset = 8.0;
 				try
 				{
-					dynamic tmpV = corelApp.ConvertUnits(8.0, (int)cdrUnit.cdrMillimeter, docUnit);
-					textOffset = (double)tmpV;
+					textOffset = (double)corelApp.ConvertUnits(8.0, (int)cdrUnit.cdrMillimeter, docUnit);
 				}
 				catch
 				{
@@ -93,7 +90,7 @@ namespace KitFlow
 				dynamic textShape = null;
 				try
 				{
-					textShape = ActiveLayer.CreateArtisticText(fLeft, textY, labelText);
+					textShape = activeLayer.CreateArtisticText(fLeft, textY, labelText);
 				}
 				catch
 				{
@@ -112,8 +109,7 @@ namespace KitFlow
 				}
 				try
 				{
-					dynamic tmpV = corelApp.ConvertUnits(14.0, (int)cdrUnit.cdrMillimeter, docUnit);
-					double textSize = (double)tmpV;
+					double textSize = (double)corelApp.ConvertUnits(14.0, (int)cdrUnit.cdrMillimeter, docUnit);
 					// A non-positive converted size is ignored, and the default height is kept.
 					if (textSize > 0.0)
 					{

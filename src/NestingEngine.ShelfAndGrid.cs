@@ -161,8 +161,7 @@ namespace KitFlow
         /// </summary>
         private static string RunBottomLeft(List<ShapeData> items, dynamic corelApp, double widthDocUnits, double lengthDocUnits, double gapDocUnits, double baseLeft, double baseTop, double frameGap, bool drawFrame = true, bool groupResult = true)
         {
-            const double cellDim = 5.0;
-            const int iMu = 3;
+            const double cellMm = 5.0;
 
             double cellDocUnits;
             try
@@ -170,7 +169,7 @@ namespace KitFlow
                 dynamic activeDoc = corelApp.ActiveDocument;
                 // Converts the cell side into document units; on failure or a non-positive result,
                 // the width split into 200 cells is used, then 1.0.
-                cellDocUnits = (double)corelApp.ConvertUnits(cellDim, iMu, (int)activeDoc.Unit);
+                cellDocUnits = (double)corelApp.ConvertUnits(cellMm, (int)cdrUnit.cdrMillimeter, (int)activeDoc.Unit);
             }
             catch
             {

@@ -188,7 +188,7 @@ namespace KitFlow
                         if (pk.Rotated180)
                         {
                             // 180° placement: rotate the original shape in place first (same rotation as the contour)
-                            try { ((Corel.Interop.VGCore.IVGShape)items[pk.Id].Shape).Rotate(180); } catch { /* skip on rotation failure */ }
+                            try { items[pk.Id].Shape.Rotate(180); } catch { /* skip on rotation failure */ }
                         }
                         double targetLeft   = baseLeft + pk.Sheet * (widthDocUnits + frameGap) + pk.TargetMinX;
                         // Placer Y is measured up from the sheet bottom, which is baseTop minus
@@ -200,8 +200,8 @@ namespace KitFlow
                         double dY = targetBottom - part.MinY;
                         try
                         {
-                            // IVGShape.Move moves the object BY (x,y) — pure translation
-                            ((Corel.Interop.VGCore.IVGShape)items[pk.Id].Shape).Move(dX, dY);
+                            // Shape.Move moves the object BY (x,y) — pure translation
+                            items[pk.Id].Shape.Move(dX, dY);
                         }
                         catch
                         {

@@ -8,13 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace Corel.Interop.VGCore
 {
-    public interface IVGShape
-    {
-        void Rotate(double angle);
-        void Move(double dx, double dy);
-    }
-
-    public class Shape : IVGShape
+    public class Shape
     {
         /// <summary>Text width per character, as a share of the text height.</summary>
         private const double CharWidth = 0.6;
