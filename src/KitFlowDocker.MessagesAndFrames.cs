@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Management;
-using System.Net.Http;
 using System.Text.Json;
-using System.Windows;
 using System.Windows.Controls;
-using Corel.Interop.VGCore;
-using Microsoft.Web.WebView2.Core;
 
 namespace KitFlow
 {

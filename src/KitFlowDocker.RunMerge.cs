@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
 using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 using System.Text.Json;
-using System.Windows;
 
 namespace KitFlow
 {

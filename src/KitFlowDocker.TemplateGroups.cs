@@ -1,17 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using System.Windows;
-using System.Windows.Threading;
-using System.Xml.Serialization;
-using System.Text.Json;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using Corel.Interop.VGCore;
-using CorelApp = Corel.Interop.VGCore.Application;
-using Microsoft.Web.WebView2.Core;
 
 namespace KitFlow
 {

@@ -1,28 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Management;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
-using System.Text.Json;
-using Corel.Interop.VGCore;
-using Application = Corel.Interop.VGCore.Application;
-using Button = System.Windows.Controls.Button;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Task = System.Threading.Tasks.Task;
-using TextBox = System.Windows.Controls.TextBox;
-using CheckBox = System.Windows.Controls.CheckBox;
-using MessageBox = System.Windows.MessageBox;
-using Point = System.Windows.Point;
-using Question = System.Windows.MessageBoxResult;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Media3D;
-using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 using System.Windows.Markup;
 
 namespace KitFlow

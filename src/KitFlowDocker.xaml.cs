@@ -1,14 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Text.Json;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using Corel.Interop.VGCore;
-using Clipper2Lib;
 
 namespace KitFlow
 {

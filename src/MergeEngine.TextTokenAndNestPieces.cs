@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Corel.Interop.VGCore;
 
 namespace KitFlow

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Text.RegularExpressions;
 using Corel.Interop.VGCore;
-using Clipper2Lib;
-using System.Linq;
 
 namespace KitFlow
 {

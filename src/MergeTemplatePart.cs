@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Corel.Interop.VGCore;
 
 namespace KitFlow
 {

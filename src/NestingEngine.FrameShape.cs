@@ -1,5 +1,4 @@
 using Corel.Interop.VGCore;
-using Clipper2Lib;
 
 namespace KitFlow
 {

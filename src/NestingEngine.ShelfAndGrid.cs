@@ -1,4 +1,3 @@
-using Clipper2Lib;
 using Corel.Interop.VGCore;
 using System;
 using System.Collections.Generic;

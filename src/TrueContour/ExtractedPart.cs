@@ -1,5 +1,4 @@
 using Clipper2Lib;
-using Corel.Interop.VGCore;
 
 namespace KitFlow.TrueContour
 {

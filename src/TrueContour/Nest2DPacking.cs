@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Clipper2Lib;
 
 namespace KitFlow.TrueContour

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using Clipper2Lib;
 
 /* C#-side client for KitFlow.NestEngine.exe. We serialise the part loops to
  * JSON in %TEMP%, launch the engine with a wall-clock timeout, read back
