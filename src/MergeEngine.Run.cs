@@ -88,13 +88,13 @@ namespace KitFlow
                     var cols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var r in records) foreach (var k in r.Keys) cols.Add(k);
                     var bad = new List<string>();
-                    var seenB = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var reportedColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var kv in tokenMap)
                     {
                         if (string.IsNullOrEmpty(kv.Value)) continue;
-                        // seenB reports each missing column once, even when several tokens map to
-                        // it.
-                        if (!cols.Contains(kv.Value) && seenB.Add(kv.Value)) bad.Add("\"" + kv.Key + "\"→" + kv.Value);
+                        // reportedColumns lists each missing column once, even when several tokens
+                        // map to it.
+                        if (!cols.Contains(kv.Value) && reportedColumns.Add(kv.Value)) bad.Add("\"" + kv.Key + "\"→" + kv.Value);
                     }
                     if (bad.Count > 0) fontIssueNote = "\n⚠️ Token target column not found in CSV: " + string.Join(", ", bad) + " — those texts will be blank.";
                 }
@@ -152,7 +152,7 @@ namespace KitFlow
                 var tokenPathCache = new Dictionary<string, List<TokenPathEntry>>(StringComparer.OrdinalIgnoreCase);
                 var tokenPathRejected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var tokenPathApplied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                int tokenApplied = 0, tokenFindFallback = 0, frameMergedRecords = 0;
+                int tokenApplied = 0, tokenFindFallback = 0, mergedRecords = 0;
 
                 // The cancel check runs once per record. A record already in progress finishes
                 // before cancellation takes effect, and its shapes stay inside the command group.
@@ -214,7 +214,7 @@ namespace KitFlow
                         int targetPageIndex = (int)targetPage.Index;
                         List<MergeTemplatePart> partsOnThisPage = kvp.Value;
                         var duplicatedShapes = new List<object>();
-                        var framePieceIds = new HashSet<int>();
+                        var duplicatedGroupIds = new HashSet<int>();
 
                         foreach (var part in partsOnThisPage)
                         {
@@ -228,9 +228,9 @@ namespace KitFlow
                                     // group is duplicated once, deduplicated by StaticID, so
                                     // sibling shapes do not copy it twice.
                                     int pid = (int)dup.StaticID;
-                                    if (!framePieceIds.Contains(pid))
+                                    if (!duplicatedGroupIds.Contains(pid))
                                     {
-                                        framePieceIds.Add(pid);
+                                        duplicatedGroupIds.Add(pid);
                                         duplicatedShapes.Add(dup);
                                     }
                                 }
@@ -505,7 +505,7 @@ namespace KitFlow
                     // A record counts as merged if at least one piece of it was produced on any
                     // page.
                     if (allDuplicatedShapes.Count > beforeRecord)
-                        frameMergedRecords++;
+                        mergedRecords++;
                     ProgressChanged?.Invoke(i + 1, totalRecords, recordLabel);
                 }
                 swTotal.Stop();
@@ -529,28 +529,28 @@ namespace KitFlow
                     Action<string, int, string> nestProgress = (phase, pct, detail) => NestingProgressChanged?.Invoke(phase, pct, detail);
                     nestNote = NestingEngine.Run(nestItems, corelApp, nestingWidth, nestingLength, nestingGap, nestingRotation, nestingEngine, unionGroups: nestingUnion, drawFrame: nestingDrawFrame, groupResult: nestingGroupResult, progress: nestProgress, preExtractedContours: preExtractedContours, newPage: nestingNewPage, frameInfo: nestingFrameInfo);
                 }
-                string imgNote = "";
+                string vectorNote = "";
                 // These checks run after the merge, so the font groups looked up here are the same
                 // ones the vector pass used through the cache.
                 if (useVectorNumber && GetFontGroup("font_nomor", activeDoc) == null)
-                    imgNote += "\n⚠️ Vector Font is ON but the \"font_nomor\" group was not found — numbers kept as text.";
+                    vectorNote += "\n⚠️ Vector Font is ON but the \"font_nomor\" group was not found — numbers kept as text.";
                 if (useVectorName && GetFontGroup("font_nama", activeDoc) == null)
-                    imgNote += "\n⚠️ Vector Font is ON but the \"font_nama\" group was not found — names kept as text.";
+                    vectorNote += "\n⚠️ Vector Font is ON but the \"font_nama\" group was not found — names kept as text.";
                 if (_missingGlyphs.Count > 0)
                 {
                     var miss = _missingGlyphs.OrderBy(c => c, StringComparer.Ordinal).ToList();
-                    imgNote = imgNote + "\n⚠️ Missing glyphs in the vector font: " + string.Join(" ", miss) + " — those characters were skipped.";
+                    vectorNote = vectorNote + "\n⚠️ Missing glyphs in the vector font: " + string.Join(" ", miss) + " — those characters were skipped.";
                 }
 
                 // Records whose size has an empty template dictionary fall into this count, along
                 // with records where duplication failed.
-                int fail = totalRecords - frameMergedRecords;
+                int fail = totalRecords - mergedRecords;
                 string failNote = fail > 0
                     ? string.Format("\n⚠️ {0} records failed to duplicate (CorelDRAW error) — check the template objects.", fail)
                     : "";
                 // The total time is stopped before nesting, so nesting time is reported only
                 // inside nestNote. The stage timers cover only part of the total.
-                Completed?.Invoke(true, string.Format("✅ Merge complete!\n{0} records duplicated successfully.", frameMergedRecords) + failNote + sizeNote + fontIssueNote + imgNote + (string.IsNullOrEmpty(nestNote) ? "" : "\n" + nestNote)
+                Completed?.Invoke(true, string.Format("✅ Merge complete!\n{0} records duplicated successfully.", mergedRecords) + failNote + sizeNote + fontIssueNote + vectorNote + (string.IsNullOrEmpty(nestNote) ? "" : "\n" + nestNote)
                     + string.Format("\n⏱ Duplication {0:F1}s", swTotal.ElapsedMilliseconds / 1000.0)
                     + string.Format(" (dup {0:F1} · vector {1:F1} · text {2:F1} [map {3}/{4}] · group {5:F1})",
                         swDup.ElapsedMilliseconds / 1000.0, swVector.ElapsedMilliseconds / 1000.0,

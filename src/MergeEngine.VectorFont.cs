@@ -196,15 +196,14 @@ namespace KitFlow
             double totalWidth = xPos - charGap;
             try
             {
-                // hAlign: 1=Left, 2=Right, 3=Center (cdrAlignment enum values)
-                if (hAlign == 3)
+                if (hAlign == (int)cdrAlignment.cdrCenterAlignment)
                 {
                     // Center
                     finalShape.CenterX = textCenterX;
                 }
-                else if (hAlign == 2)
+                else if (hAlign == (int)cdrAlignment.cdrRightAlignment)
                 {
-                    // Right (cdrRightAlignment)
+                    // Right
                     finalShape.LeftX = textLeft + textW - totalWidth;
                 }
                 else // Left or Full
@@ -217,9 +216,8 @@ namespace KitFlow
                 // Final width clamp: a row shrunk to the text's width fills the text's box.
                 if (totalWidth > textW && textW > 0)
                 {
-                    double cx = textCenterX;
                     finalShape.SizeWidth = textW;
-                    finalShape.CenterX = cx;
+                    finalShape.CenterX = textCenterX;
                 }
             }
             catch { }
