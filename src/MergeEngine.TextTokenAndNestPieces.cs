@@ -78,7 +78,7 @@ namespace KitFlow
         /// With ungroup set, yields the direct children of a group; a shape with no readable
         /// children is yielded whole.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<Shape> NestPiecesOf(Shape shape, bool ungroup)
+        private static IEnumerable<Shape> NestPiecesOf(Shape shape, bool ungroup)
         {
             if (ungroup)
             {

@@ -140,7 +140,7 @@ namespace KitFlow
             if (newPage)
             {
                 // place each sheet's patterns onto their own freshly added page
-                NestingEngine.PlaceOnNewPages(corelApp, res, items, widthDocUnits, lengthDocUnits, colCount, sheetGroups, groupResult, progress);
+                PlaceOnNewPages(corelApp, res, items, widthDocUnits, lengthDocUnits, colCount, sheetGroups, groupResult, progress);
             }
             else
             {
@@ -158,7 +158,7 @@ namespace KitFlow
                             // The first frame is drawn once and later columns duplicate it. If
                             // drawing fails, frameShape stays null, so the next column tries
                             // again.
-                            frameShape = NestingEngine.DrawFrameShape(corelApp, frameLeft, baseTop, widthDocUnits, lengthDocUnits);
+                            frameShape = DrawFrameShape(corelApp, frameLeft, baseTop, widthDocUnits, lengthDocUnits);
                             if (frameShape == null && string.IsNullOrEmpty(placeErr)) placeErr = "failed to draw the material frame.";
                         }
                         else
@@ -219,7 +219,7 @@ namespace KitFlow
                 }
 
                 // Final organization: after all the parts are placed, write the result as ONE group per sheet (per column)
-                if (groupResult) NestingEngine.GroupFrames(corelApp, sheetGroups);
+                if (groupResult) GroupFrames(corelApp, sheetGroups);
 
                 // optional per-sheet info badge; non-essential, so failures do not break an otherwise-complete nest.
                 if (frameInfo && drawFrame)
@@ -231,7 +231,7 @@ namespace KitFlow
                         double frameLeft = baseLeft + c * (widthDocUnits + frameGap);
                         // Sheets with no area entry get a label showing area 0.
                         double sheetArea = (c < res.PartAreaPerSheet.Count) ? res.PartAreaPerSheet[c] : 0;
-                        NestingEngine.DrawFrameInfoLabel(corelApp, frameLeft, baseTop - lengthDocUnits, widthDocUnits, lengthDocUnits,
+                        DrawFrameInfoLabel(corelApp, frameLeft, baseTop - lengthDocUnits, widthDocUnits, lengthDocUnits,
                             sheetArea, unitMode, c);
                     }
                 }
@@ -250,7 +250,7 @@ namespace KitFlow
             if (res.Unplaced > 0)
                 warn = (string.IsNullOrEmpty(warn) ? "" : warn + " | ") + (res.Unplaced + " patterns not placed (larger than the material).");
 
-            string report = NestingEngine.BuildReport(corelApp, items.Count, colCount, widthDocUnits, lengthDocUnits,
+            string report = BuildReport(corelApp, items.Count, colCount, widthDocUnits, lengthDocUnits,
                                                         maxUsedLen, res.TotalPartArea, usedArea, warn);
             // Times are in seconds with one decimal; the engine note says whether net8 or the
             // net48 fallback did the placement.
