@@ -251,7 +251,7 @@ namespace KitFlow
                 warn = (string.IsNullOrEmpty(warn) ? "" : warn + " | ") + (res.Unplaced + " patterns not placed (larger than the material).");
 
             string report = BuildReport(corelApp, items.Count, colCount, widthDocUnits, lengthDocUnits,
-                                                        maxUsedLen, res.TotalPartArea, usedArea, warn);
+                                          maxUsedLen, res.TotalPartArea, usedArea, warn);
             // Times are in seconds with one decimal; the engine note says whether net8 or the
             // net48 fallback did the placement.
             report += "\n⚡ Nesting: extract " + (sw.ElapsedMilliseconds / 1000.0).ToString("F1") + "s | arrange " + (swPlace.ElapsedMilliseconds / 1000.0).ToString("F1") + "s | move " + (swApply.ElapsedMilliseconds / 1000.0).ToString("F1") + "s · " + placedEngine;
