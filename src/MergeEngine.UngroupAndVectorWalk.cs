@@ -19,7 +19,7 @@ namespace KitFlow
                 try
                 {
                     var subShapes = shape.Shapes;
-                    for (int si = 1; si <= (int)subShapes.Count; si++)
+                    for (int si = 1; si <= subShapes.Count; si++)
                     {
                         // A child that cannot be read is skipped, so the results may hold fewer
                         // shapes than the group reported.
@@ -120,7 +120,7 @@ namespace KitFlow
                     var subShapes = shape.Shapes;
                     // Walks children from last to first, so a child that gets replaced or deleted
                     // during processing does not shift the index of the children still to visit.
-                    for (int i = (int)subShapes.Count; i >= 1; i--)
+                    for (int i = subShapes.Count; i >= 1; i--)
                     {
                         try
                         {

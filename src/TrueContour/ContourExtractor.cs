@@ -354,15 +354,14 @@ namespace KitFlow.TrueContour
         /// </summary>
         private static void BuildFromCurveNodes(dynamic curve, ExtractedPart part, double flattenTol, int maxPoints)
         {
-            int nNodes = 0;
-            try { nNodes = (int)curve.Subpaths.Count; } catch { }
-            // Subpaths.Count bounds the outer loop, despite the variable name.
-            if (nNodes <= 0) return;
+            int subpathCount = 0;
+            try { subpathCount = (int)curve.Subpaths.Count; } catch { }
+            if (subpathCount <= 0) return;
 
-            for (int sp = 1; sp <= nNodes && part.PointCount < maxPoints; sp++)
+            for (int sp = 1; sp <= subpathCount && part.PointCount < maxPoints; sp++)
             {
                 dynamic subpath;
-                try { subpath = ((dynamic)curve).Subpaths.Item(sp); }
+                try { subpath = curve.Subpaths.Item(sp); }
                 catch { continue; }
 
                 int nN = 0;
@@ -387,7 +386,7 @@ namespace KitFlow.TrueContour
                 for (int k = 0; k < nN; k++)
                 {
                     dynamic nd;
-                    try { nd = ((dynamic)subpath).Nodes.Item(k + 1); }
+                    try { nd = subpath.Nodes.Item(k + 1); }
                     catch { nx[k] = double.NaN; continue; }
 
                     try { nx[k] = (double)nd.PositionX; } catch { nx[k] = double.NaN; }
