@@ -79,7 +79,7 @@ namespace KitFlow
                             // A shape whose Name cannot be read is treated as unnamed and kept,
                             // rather than aborting the page.
                             try { name = (string)shape.Name; } catch { }
-                            if (name == "KitFlowNestFrame" || name == "KitFlowFrameInfo")
+                            if (name == NestingEngine.FrameName || name == NestingEngine.FrameInfoName)
                                 toDelete.Add(shape);
                         }
                         foreach (var s in toDelete)
