@@ -90,7 +90,7 @@ namespace KitFlow
         {
             try
             {
-                //   demo: sisa = max(0, limit - runs)
+                //   demo: remaining = max(0, limit - runs)
                 var info = KitFlowLicense.InspectStoredToken();
                 bool subTrue = info != null && info.Status == KitFlowLicense.TokenStatus.Valid;
                 bool perpTrue = KitFlowLicense.IsActivated();
@@ -106,7 +106,7 @@ namespace KitFlow
                 var msg = new
                 {
                     action = "licenseInfo",
-                    hwid = KitFlowLicense.GetHardwareId(),     //   selalu ada
+                    hwid = KitFlowLicense.GetHardwareId(),     //   always present
                     full = fullTrue,
                     grace = graceTrue,
                     kind = kind,
@@ -116,7 +116,7 @@ namespace KitFlow
                     plan = info?.Plan,
                     exp = info?.ExpUtc.ToString("yyyy-MM-dd"),
                     daysLeft = info?.DaysLeft,
-                    //   counter demo
+                    //   demo counter
                     demo = !fullTrue,
                     limit = DemoRunLimit,
                     runs = runs,
@@ -136,7 +136,7 @@ namespace KitFlow
             catch (Exception ex) { report = "Failed to build the support report: " + ex.Message; }
             try
             {
-                // pakai field `content` (key JS `details` khusus applySettings → hilang senyap)
+                // uses the `content` field (the JS key `details` is for applySettings only → silently lost)
                 var msg = new { action = "supportReport", content = report };
                 webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(msg));
             }
@@ -150,10 +150,10 @@ namespace KitFlow
             sb.AppendLine("=== KitFlow Support Report ===");
             sb.AppendLine($"Generated : {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
-            //   versi plugin (assembly)
+            //   plugin version (assembly)
             string ver = typeof(KitFlowDocker).Assembly.GetName().Version?.ToString() ?? "?";
 
-            //   lisensi
+            //   licence
             var info = KitFlowLicense.InspectStoredToken();
             // This edition line never says "Demo"; without a valid token or activation it still
             // reads "Full (not activated)".
@@ -195,7 +195,7 @@ namespace KitFlow
             sb.AppendLine("NestEngine: " + (enginePath != null ? "present @ " + enginePath : "NOT found -> nesting uses the net48 in-process fallback"));
             sb.AppendLine("            (the actual net8-vs-net48 path for a run is shown at the end of that nesting report line)");
 
-            //   log terakhir (5 baris komponen diag)   log dir = LocalApplicationData\KitFlow
+            //   last log (5 lines of the diag component)   log dir = LocalApplicationData\KitFlow
             string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KitFlow");
             sb.AppendLine("Log folder: " + logDir);
             string diag = Path.Combine(logDir, "com-thread-diag.log");
